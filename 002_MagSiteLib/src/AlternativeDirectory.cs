@@ -1,0 +1,30 @@
+using System.IO;
+
+namespace MagSiteLib {
+	/// <summary>
+	/// ディレクトリをムーヴする機能をStaticメソッドで持っています。
+	/// </summary>
+	public static class AlternativeDirectory {
+		/// <summary>
+		/// ディレクトリをムーヴ（大挙してファイルをムーヴ）する機能をStaticメソッドで持っています。
+		/// </summary>
+		public static void Move(string sourceDirName, string destDirName) {
+			if (!Directory.Exists(sourceDirName)) {
+				throw new IOException(sourceDirName + "を" + destDirName + "に名前変更しようとしましたが、ソース側が存在しせん。");
+			}
+
+			Directory.CreateDirectory(destDirName);
+
+			string[] filenames = Directory.GetFiles(sourceDirName);
+			foreach (string filename in filenames) {
+				File.Copy(filename, Path.Combine(destDirName, Path.GetFileName(filename)), true);
+				File.Delete(filename);
+			}
+
+			string[] dirs = Directory.GetDirectories(sourceDirName);
+			foreach (string dirName in dirs) {
+				Move(dirName, Path.Combine(destDirName, Path.GetFileName(dirName)));
+			}
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace MagSiteLib
+{
+    public class ItemListManager
+    {
+        public static void Reset()
+        {
+
+        }
+
+    }
+}

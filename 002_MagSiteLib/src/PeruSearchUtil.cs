@@ -1,0 +1,8 @@
+namespace MagSiteLib {
+  public static class PeruSearchUtil {
+    public static string GetPeruSearchIndexes ()
+    {
+      return Properties.Resources.PeruSearchIndexList;
+    }
+  }
+}
