@@ -60,7 +60,7 @@ namespace MagSiteLib {
 				return true;
 			}
 
-			DirectoryDef authorizedDir = SectionDefManager.GetSectionDef(keyword);
+			SectionDef authorizedDir = SectionDefManager.GetSectionDef(keyword);
 
 			return authorizedDir.IsGeneralAuthrizationID(requestedID);
 		}

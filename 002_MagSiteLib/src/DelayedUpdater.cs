@@ -14,7 +14,6 @@ using System.Threading;
 using System.IO;
 
 namespace MagSiteLib {
-	public delegate object FromString(string str);
 	public class PointTargetPair : IComparable {
 		public long Count;
 		public readonly object Target;
@@ -233,7 +232,8 @@ namespace MagSiteLib {
 							sectionDef.AdminstratorMailAddress,
 							sectionDef.Title + " 例外情報",
 							sb.ToString(),
-							sectionDef.SmtpServerHostName);
+							sectionDef.SmtpServerHostName,
+							new string[0]);
 						lastReportedExceptionString = ex.ToString();
 						lastReportedExceptionCount = 0;
 					} else if (lastReportedExceptionString == ex.ToString()) {
@@ -274,6 +274,7 @@ namespace MagSiteLib {
 
 		static DelayedUpdater() {
 			houseKeeperThread = new Thread(new ThreadStart(internalCallBack));
+			houseKeeperThread.IsBackground = true;
 			houseKeeperThread.Start();
 		}
 	}

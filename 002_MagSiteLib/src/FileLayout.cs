@@ -51,6 +51,7 @@ namespace MagSiteLib
             {
                 return;
             }
+            if (documentRootDirectory == null) return;
 
             string filename = Path.Combine(documentRootDirectory, "customize.xml");
             if (!File.Exists(filename))

@@ -14,6 +14,7 @@ namespace MagSiteLib {
 			if (!Directory.Exists(directoryPath)) {
 				return;
 			}
+			Directory.Delete(directoryPath, true);
 		}
 		/// <summary>
 		/// Creates the destination when it is absent, then copies files and recurses into

@@ -7,7 +7,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using AWebProcedureFramework;
-using SimpleCharTestCS;
 using NestedHtmlWriter;
 
 namespace MagSiteLib {
@@ -43,7 +42,7 @@ namespace MagSiteLib {
     //日付型から、日付要素に出力します
     public static void WriteDateString ( XmlWriter writer , DateTime date )
     {
-      writer.WriteStartElement( "date" , "http://www.maker.example/xmlns/modulaf/interim" );
+      writer.WriteStartElement( "date" , XhtmlSynthesizer.Namespace.Interim );
       writer.WriteString( date.ToString( "yyyy年" ) );
       writer.WriteStartElement( "br" , "http://www.w3.org/1999/xhtml" );
       writer.WriteEndElement();

@@ -4,7 +4,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using AWebProcedureFramework;
 using NestedHtmlWriter;
-using SimpleCharTestCS;
 
 namespace MagSiteLib {
   public class TrackBackProcedure {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Web;
 using System.Xml;
 using NestedHtmlWriter;
-using SimpleCharTest;
 using System.Collections.Specialized;
 using System.Net;
 using System.Threading;
