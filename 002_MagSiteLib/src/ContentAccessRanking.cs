@@ -142,13 +142,16 @@ namespace MagSiteLib
 		/// <summary>
 		/// Reads the item's own counter file when it exists. Otherwise it scans an older list file
 		/// of alternating lines, an ID line followed by its count line, and returns the count for
-		/// the first matching ID. End of file, a missing count line or an unparsable number all
-		/// give 0.
+		/// the first matching ID. A missing list file, end of file, a missing count line or an
+		/// unparsable number all give 0.
 		/// </summary>
 		private static long getTotalAccessRanking(ItemID itemID)
 		{
 			string simpleCounterFileName = FileLayout.GetTotalCounterFileName(itemID);
 			if (!File.Exists(simpleCounterFileName)) {
+				if (!File.Exists(FileLayout.GetOldTotalConterListFileName())) {
+					return 0;
+				}
 				string lineID;
 				using (StreamReader sr = File.OpenText(FileLayout.GetOldTotalConterListFileName())) {
 					while(true) {
