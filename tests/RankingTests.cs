@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using MagSiteLib;
 using Xunit;
 
@@ -36,7 +38,7 @@ namespace MagSiteLib.Tests
 		[Fact]
 		public void ItemOlderThanAYearCountsTotalOnlyAndOldListSeedsTheTotal()
 		{
-			string dir = TestSite.Fresh();
+			TestSite.Fresh();
 			FullKeyword kw = TestSite.Section("root", "a");
 			DateTime now = DateTime.Now;
 			ItemID oldId = new ItemID(now.AddYears(-2));
@@ -54,11 +56,6 @@ namespace MagSiteLib.Tests
 			Assert.Equal(0, ContentAccessRanking.GetAccessRanking(kw, now.Date).ListCount);
 		}
 
-		private static string[] Lines(string path)
-		{
-			return File.ReadAllLines(path);
-		}
-
 		[Fact]
 		public void AccessRankingKeepsAscendingOrderAndRoundTripsThroughItsFile()
 		{
@@ -72,7 +69,7 @@ namespace MagSiteLib.Tests
 			Assert.Equal(new[] { "c", "a" }, ar.GetTopList(2).Select(p => (string)p.Target));
 			Assert.Equal(3, ar.GetTopList(9).Length);
 			DelayedUpdater.Flash();
-			Assert.Equal(new[] { "b", "2", "a", "3", "c", "5" }, Lines(path));
+			Assert.Equal(new[] { "b", "2", "a", "3", "c", "5" }, File.ReadAllLines(path));
 
 			AccessRanking back = new AccessRanking(path, s => s + "!");
 			Assert.Equal(3, back.GetCount("a!"));
@@ -81,7 +78,7 @@ namespace MagSiteLib.Tests
 			back.Clear();
 			DelayedUpdater.Flash();
 			Assert.False(File.Exists(path));
-			Assert.Equal(6, Lines(Path.ChangeExtension(path, ".bak")).Length);
+			Assert.Equal(6, File.ReadAllLines(Path.ChangeExtension(path, ".bak")).Length);
 		}
 
 		[Fact]
@@ -151,6 +148,31 @@ namespace MagSiteLib.Tests
 				Thread.Sleep(100);
 			}
 			Assert.True(File.Exists(path));
+		}
+
+		[Fact]
+		public void FailedBackgroundSaveIsMailedToTheRootAdministrator()
+		{
+			string dir = TestSite.Fresh();
+			RawSectionDef root = SectionDefManager.GetSectionDef(FullKeyword.RootKeyword).GetRawSectionDef();
+			root.AdminstratorMailAddress = "admin@example.com";
+			root.SmtpServerHostName = "127.0.0.1";
+			string sub = Path.Combine(dir, "sub");
+			Directory.CreateDirectory(sub);
+			AccessRanking ar = new AccessRanking(Path.Combine(sub, "r.acc"), s => s);
+			Directory.Delete(sub);
+			TcpListener listener;
+			Task<string> session = SiteUtilityTests.SmtpReceiver(out listener);
+			try {
+				ar.CountUp("x");
+				Assert.True(session.Wait(10000));
+			} finally {
+				listener.Stop();
+				Directory.CreateDirectory(sub);
+				DelayedUpdater.Flash();
+			}
+			Assert.Contains("RCPT TO:<admin@example.com>", session.Result);
+			Assert.Contains("MAIL FROM:<admin@example.com>", session.Result);
 		}
 	}
 }
