@@ -665,7 +665,7 @@ namespace MagSiteLib
                 DateTime limitDate = DateTime.Today.Subtract(TwoDaySpan);
                 // 二日以内のアイテムか、指定個数までのアイテムが続く間だけ出力
                 var query = itemIDs.Select((c, index) => new { c, index })
-                            .TakeWhile(c => c.c.ID.GetDateTime() >= limitDate || c.index <= newContentsItems);
+                            .TakeWhile(c => c.c.ID.GetDateTime() >= limitDate || c.index < newContentsItems);
 
 				foreach (var c in query)
 				{
@@ -1578,6 +1578,7 @@ namespace MagSiteLib
 			writer.WriteStartElement("a", Namespace.XHTML);
 			writer.WriteAttributeString("href", "toauthor.aspx?id=" + itemID.ID);
             writer.WriteString("メッセージ送信フォームを利用する");
+			writer.WriteEndElement();
 			writer.WriteString("]");
 			writer.WriteEndElement();
 
@@ -1594,8 +1595,6 @@ namespace MagSiteLib
             writer.WriteString(sectionDef.AdminstratorName);
             writer.WriteString("よりの返事を得られるものではないことにご注意ください。");
             writer.WriteEndElement();
-
-			writer.WriteEndElement();
 
             writer.WriteEndElement();
 
