@@ -88,6 +88,21 @@ namespace MagSiteLib
 			return sb.ToString().Trim();
 		}
 
+		/// <summary>
+		/// The markup's text with the markups nested in it, as written in the source.
+		/// </summary>
+		private static string sourceOf(MagNode node)
+		{
+			if (node.Type != EMagNodeType.InlineMarkup) {
+				return node.Value;
+			}
+			StringBuilder sb = new StringBuilder("$$" + node.Value + " ");
+			foreach (MagNode child in node.Children) {
+				sb.Append(sourceOf(child));
+			}
+			return sb.Append("$$!").ToString();
+		}
+
 		private void writeMarkup(NhInline parent, MagNode markup)
 		{
 			string argument = argumentOf(markup);
@@ -120,7 +135,7 @@ namespace MagSiteLib
 					writeError(parent, "添付ファイル" + argument + "がありません", "$$" + markup.Value + " " + argument + "$$!");
 					return;
 				default:
-					writeError(parent, "不明なマークアップ" + markup.Value, "$$" + markup.Value + " " + argument + "$$!");
+					writeError(parent, "不明なマークアップ" + markup.Value, sourceOf(markup));
 					return;
 			}
 		}
