@@ -111,6 +111,7 @@ namespace MagSiteLib.Tests
 			Assert.Equal(k, ContentFileAccessLayer.GetFullKeywordFromItemId(shifted));
 			Assert.Equal("imp", ContentFileAccessLayer.GetItem(shifted).Subject);
 			Assert.Equal(new[] { shifted.ID }, Cat("cat1"));
+			Assert.Equal(5, ContentAccessRanking.GetTotalAccess(shifted));
 			ShortKeywordFinder.Reset();
 			SectionDefManager.Reset();
 			Assert.Equal(k.GetParentKeyword(), ShortKeywordFinder.GetFullKeyword("s1"));
