@@ -94,7 +94,7 @@ namespace MagSiteLib.Tests
 				.Where(m => m.GetParameters().Length == 3 && m.GetParameters()[0].ParameterType == typeof(XmlWriter)).ToArray();
 			Assert.Equal(31, handlers.Length);
 			foreach (MethodInfo m in handlers) {
-				foreach (string q in new[] { "id=" + Pages.Mag.ID, "id=" + Pages.Plain.ID, "s=sa" }) {
+				foreach (string q in new[] { "id=" + Pages.Mag.ID, "id=" + Pages.Plain.ID, "s=sa", "kw=root" }) {
 					Pages.Run(m.Name, q + "&SERVER_NAME=h&HTTP_HOST=h");
 				}
 			}

@@ -136,7 +136,7 @@ namespace MagSiteLib
 
 		public DateTime Date
 		{
-			get { return ItemID.GetDateTime(); }
+			get { return IsDummyItem() ? DateTime.MinValue : ItemID.GetDateTime(); }
 		}
 
 		public string SubjectFull
