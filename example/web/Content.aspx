@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<% MagSiteLib.ModulaFRedirector.Redirect(Response, Request); %>
