@@ -132,7 +132,7 @@ namespace MagSiteLib
 							}
 						}
 					}
-					writeError(parent, "添付ファイル" + argument + "がありません", "$$" + markup.Value + " " + argument + "$$!");
+					writeError(parent, "添付ファイル" + argument + "がありません", sourceOf(markup));
 					return;
 				default:
 					writeError(parent, "不明なマークアップ" + markup.Value, sourceOf(markup));
