@@ -27,7 +27,10 @@ namespace MagSiteLib.Tests
 			ItemID i1 = Id(2019, 1), i2 = Id(2020, 1), i3 = Id(2020, 2);
 			General.AddItem(i1, "one", EBodyType.PlaneText, "x", a);
 			General.AddItem(i2, "two", EBodyType.PlaneText, "x", ab);
-			General.AddItem(i3, "three", EBodyType.PlaneText, "x", a);
+			General.AddItem(i3, "three", EBodyType.MagML, "$$category K$$!x", a);
+			Category k = CategoryManager.OnlyOneCache.GetCategory("K");
+			k.Add(i3.ID);
+			k.Update();
 			General.AddItem(Id(2020, 3), "other", EBodyType.PlaneText, "x", c);
 			Assert.Equal(i3, General.GetLatestItemID(a));
 			Assert.Equal(i3, General.GetNextItemIDByKeyword(i2, a));
@@ -41,6 +44,7 @@ namespace MagSiteLib.Tests
 			Assert.Equal(c, ContentFileAccessLayer.GetFullKeywordFromItemId(i3));
 			General.Remove(i3);
 			Assert.False(ContentFileAccessLayer.IsExist(i3));
+			Assert.Empty(new Category("K").GetCategoryItems());
 			Assert.True(GeneralContentsHandler.GetItem(i3).IsDummyItem());
 			Assert.Equal(Id(2020, 3), General.GetLatestItemID(c));
 		}

@@ -239,8 +239,14 @@ namespace MagSiteLib
 		public static void Remove( ItemID itemID )
 		{
 			// The file name depends on the keyword looked up for this ID, so the lookup has to
-			// happen before deletion; ClearCache comes last so that cached listings drop the item,
-			// and the category lists are not changed here.
+			// happen before deletion; ClearCache comes last so that cached listings drop the item.
+			// The ID leaves every category the item is filed under before its file goes.
+			foreach( string category in ContentFileAccessLayer.GetItem( itemID ).GetCategoryNames() )
+			{
+				Category cateobj = CategoryManager.OnlyOneCache.GetCategory( category );
+				cateobj.Remove( itemID.ID );
+				cateobj.Update();
+			}
 			File.Delete( FileLayout.GetContentFileName( itemID , ContentFileAccessLayer.GetFullKeywordFromItemId(itemID) ) );
 			ItemFileManager.RemoveAttachedFiles( itemID );
 			ContentAccessRanking.RemoveItem( itemID );
