@@ -135,6 +135,7 @@ namespace MagSiteLib.Tests
 			Assert.Equal(new[] { "http://www.amazon.co.jp/dp/B000000022?tag=tag-22", "http://www.amazon.co.jp/dp/4000000011?tag=tag-22" },
 				Pages.Texts(r, "it:body/h:ul/h:li/h:a/@href"));
 			Assert.Equal(new[] { "はじめての庭づくり (old)" }, Pages.Texts(Pages.Run("GetPeruListMainHandler", "s=sa&year=" + (now.Year - 1)), "it:body/h:ul/h:li"));
+			Assert.Equal(now.Year + "年度の入手一覧", Pages.Texts(Pages.Run("GetPeruListMainHandler", "s=sa&year=abc"), "it:title")[0]);
 			Assert.Empty(Pages.Run("RecentyBooksListHandler", "kw=root_d").ChildNodes);
 		}
 	}

@@ -1682,9 +1682,10 @@ namespace MagSiteLib
             NameValueCollection paramList2 = paramList as NameValueCollection;
             FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2, FullKeyword.RootKeyword);
             int year = DateTime.Now.Year;
-            if (paramList2["year"] != null)
+            int parsedYear;
+            if (paramList2["year"] != null && int.TryParse(paramList2["year"], out parsedYear))
             {
-                int.TryParse(paramList2["year"], out year);
+                year = parsedYear;
             }
 
             var itemTimes = BookInfo.GetInfos(fullKeyword, year).OrderByDescending(c => c);
