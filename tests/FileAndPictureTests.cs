@@ -112,11 +112,13 @@ namespace MagSiteLib.Tests
 			FullKeyword kw = TestSite.Section("root", "a");
 			DateTime t = new DateTime(2023, 4, 5, 6, 7, 8);
 			new BookInfo("4000000000", "良い本 & more").Save(kw, t);
-			new BookInfo("x", "y").Save(kw, t.AddYears(1));
+			DateTime leapDay = new DateTime(2024, 2, 29, 1, 2, 3);
+			new BookInfo("x", "y").Save(kw, leapDay);
 			BookInfo back = BookInfo.Load(kw, t);
 			Assert.Equal("4000000000", back.Asin);
 			Assert.Equal("良い本 & more", back.Comment);
 			Assert.Equal(new[] { t }, BookInfo.GetInfos(kw, 2023));
+			Assert.Equal(new[] { leapDay }, BookInfo.GetInfos(kw, 2024));
 			BookInfo.Remove(kw, t);
 			Assert.Empty(BookInfo.GetInfos(kw, 2023));
 		}

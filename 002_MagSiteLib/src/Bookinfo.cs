@@ -71,13 +71,12 @@ namespace MagSiteLib
 
 			foreach ( var filename in filenames)
 			{
-				// Names carry only MMddHHmmss, and the year comes from the argument. For example,
-				// 0102030405 with year y gives month 1, day 2, 03:04:05 of y. A name in any other
-				// form throws FormatException during enumeration.
-				var dt = DateTime.ParseExact(
-						System.IO.Path.GetFileNameWithoutExtension(filename), "MMddHHmmss", null);
-				yield return new DateTime(year,
-					dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second);
+				// Names carry only MMddHHmmss, and the year comes from the argument; both are parsed
+				// together, so 0229 is read in the argument's year. For example, 0102030405 with
+				// year y gives month 1, day 2, 03:04:05 of y. A name in any other form throws
+				// FormatException during enumeration.
+				yield return DateTime.ParseExact(year.ToString("D4") +
+						System.IO.Path.GetFileNameWithoutExtension(filename), "yyyyMMddHHmmss", null);
 			}
 		}
 				
