@@ -148,6 +148,17 @@ namespace MagSiteLib.Tests
 				Thread.Sleep(100);
 			}
 			Assert.True(File.Exists(path));
+
+			// A count the thread has taken up but not yet saved survives a suspend and resume.
+			DelayedUpdater.SuspendThread();
+			Thread.Sleep(1200);
+			ar.CountUp("x");
+			DelayedUpdater.ResumeThread();
+			Thread.Sleep(200);
+			DelayedUpdater.SuspendThread();
+			DelayedUpdater.ResumeThread();
+			DelayedUpdater.Flash();
+			Assert.Equal(new[] { "x", "2" }, File.ReadAllLines(path));
 		}
 
 		[Fact]

@@ -93,9 +93,8 @@ namespace MagSiteLib {
 			stopTimer();
 		}
 		public static void ResumeThread() {
-			// Entries already moved into the working table but not yet saved are dropped here;
-			// requests still in the queue table survive and are moved over on the next pass.
-			initializeWishTable();
+			// Entries already moved into the working table but not yet saved stay there, so the
+			// next pass or Flash saves them, as it does the requests still in the queue table.
 			startTimer();
 		}
 
