@@ -66,7 +66,7 @@ namespace MagSiteLib.Tests
 		public void ResizedCopiesKeepAspectInFormatOfFileNameBelowLimit()
 		{
 			TestSite.Fresh();
-			Picture(FileLayout.GetAttachedFileName(a, "p.JPG"), 640, 480, ImageFormat.Bmp);
+			Picture(FileLayout.GetAttachedFileName(a, "p.JPG"), 640, 480, ImageFormat.Png);
 			ResizeManager.GenerateResizedPictures(a, "p.JPG", 700);
 			Assert.Equal(new[] { "120/p.JPG", "300/p.JPG", "600/p.JPG" }, Names(FileLayout.GetResizeCacheDirectoryNameWithoutMkDir(a)));
 			using (Image img = Image.FromFile(FileLayout.GetResizeCacheFileName(a, 300, "p.JPG"))) {

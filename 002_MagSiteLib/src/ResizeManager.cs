@@ -1,8 +1,8 @@
 /*
  * Makes width-scaled copies of an attached picture in a resize cache, rotates images about their
  * centre, and turns JPEG files upright from an orientation property. Resized copies keep the
- * aspect ratio and every property item of the source. They are encoded in the format chosen from
- * the file name.
+ * aspect ratio and every property item of the source that the runtime accepts. They are encoded in
+ * the format chosen from the file name.
  */
 using System.IO;
 using System.Drawing;
@@ -36,7 +36,12 @@ namespace MagSiteLib
 				int resizedHeight = image.Height * width / image.Width;
 				using (Bitmap resizedImage = new Bitmap(width,resizedHeight)) {
 					foreach(int id in image.PropertyIdList) {
-						resizedImage.SetPropertyItem(image.GetPropertyItem(id));
+						// Mono's libgdiplus refuses some properties (those of every PNG among
+						// them); such a property is left out and the picture is still resized.
+						try {
+							resizedImage.SetPropertyItem(image.GetPropertyItem(id));
+						} catch (System.NotSupportedException) {
+						}
 					}
 					using (Graphics g = Graphics.FromImage(resizedImage)) {
 						g.InterpolationMode = InterpolationMode.HighQualityBicubic;
