@@ -94,7 +94,7 @@ namespace MagSiteLib.Tests
 			}
 			Assert.Contains("<link rel=\"stylesheet\" href=\"a.css\" type=\"text/css\" />", sw.ToString());
 			// children with newer articles first; d has none
-			Assert.True(sw.ToString().IndexOf(">c</a>") < sw.ToString().IndexOf(">a</a>"));
+			Assert.InRange(sw.ToString().IndexOf(">c</a>"), 0, sw.ToString().IndexOf(">a</a>") - 1);
 			Assert.Matches("\\(なし\\)</span></td>\\s*<td class=\"intable2nd\">.*>d</a>", sw.ToString());
 			sw = new StringWriter();
 			using (new MyOutputDocument(sw, "T", new FullKeyword("root_zz"))) { }
