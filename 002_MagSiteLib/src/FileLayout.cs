@@ -51,7 +51,10 @@ namespace MagSiteLib
             {
                 return;
             }
-            if (documentRootDirectory == null) return;
+            if (documentRootDirectory == null)
+            {
+                return;
+            }
 
             string filename = Path.Combine(documentRootDirectory, "customize.xml");
             if (!File.Exists(filename))

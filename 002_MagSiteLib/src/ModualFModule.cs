@@ -1683,7 +1683,7 @@ namespace MagSiteLib
             FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2, FullKeyword.RootKeyword);
             int year = DateTime.Now.Year;
             int parsedYear;
-            if (paramList2["year"] != null && int.TryParse(paramList2["year"], out parsedYear))
+            if (int.TryParse(paramList2["year"], out parsedYear))
             {
                 year = parsedYear;
             }
