@@ -2,9 +2,9 @@
  * Keeps the list of item IDs filed under one category name. The constructor loads the list from
  * the category's XML file, and Update writes it back. load reads itemID elements in the category
  * namespace. save rebuilds the category/list element inside the same XmlDocument, writes it to a
- * temporary file, and keeps the previous file as .bak. GetCategoryItems and Update lock the
- * instance but Add and Remove do not, so callers change the list and then call Update to persist
- * it.
+ * temporary file, and keeps the previous file as .bak. GetCategoryItems, Add, Remove and Update
+ * lock the instance, so a list shared through the cache is never changed while it is saved;
+ * callers change the list and then call Update to persist it.
  */
 using System.Collections;
 using System.IO;
@@ -31,13 +31,19 @@ namespace MagSiteLib
 		{
 			// IDs are not checked for duplicates; adding an ID twice stores it twice, and save
 			// then writes two itemID elements.
-			categoryItems.Add(itemID);
+			lock(this)
+			{
+				categoryItems.Add(itemID);
+			}
 		}
 		public void Remove(string itemID)
 		{
 			// ArrayList.Remove drops only the first matching entry and does nothing when the ID is
 			// absent.
-			categoryItems.Remove(itemID);
+			lock(this)
+			{
+				categoryItems.Remove(itemID);
+			}
 		}
 
 		private void load()
