@@ -41,6 +41,12 @@ namespace MagSiteLib.Tests
 			TrackBackRecordManager.RemoveContent(id);
 			Assert.Empty(TrackBackRecordManager.GetRecords(id));
 			Assert.False(Directory.Exists(FileLayout.GetTrackBackDirectoryNameWithoutMkDir(id)));
+
+			// Two pings within one second are both kept.
+			TrackBackRecordManager.AddRecord(id, Ping("a", t1));
+			TrackBackRecordManager.AddRecord(id, Ping("b", t1));
+			TrackBackRecordManager.Reset();
+			Assert.Equal(new[] { "a", "b" }, TrackBackRecordManager.GetRecords(id).Select(r => r.Title));
 		}
 
 		[Fact]

@@ -1,7 +1,8 @@
 /*
  * Stores each trackback ping received for an article as its own XML file, named by the second it
- * arrived, and caches each article's list of pings behind a weak reference. It also sends outgoing
- * pings and writes auto-discovery RDF. TrackBackRecord writes and reads one file.
+ * arrived (the next free second when another ping has that name), and caches each article's list
+ * of pings behind a weak reference. It also sends outgoing pings and writes auto-discovery RDF.
+ * TrackBackRecord writes and reads one file.
  * TrackBackRecordManager runs all list access under one type-wide lock, loads a list from disk
  * when needed, keeps it sorted oldest first and deletes files. TrackBackTransmitter does its whole
  * HTTP exchange in its constructor, so its properties only report the result.
@@ -310,6 +311,13 @@ namespace MagSiteLib
 			lock (typeof(TrackBackRecordManager))
 			{
 				ArrayList records = getRecords(itemID);
+				// Files are named by the second, so a ping arriving in the same second as a stored
+				// one is recorded a second later instead of overwriting it.
+				while (File.Exists(FileLayout.GetRecievedTrackBackFileName(itemID, record.RecievedDateTime)))
+				{
+					record = new TrackBackRecord(itemID, record.Title, record.Excerpt, record.Url,
+						record.SiteName, record.IpAddress, record.RecievedDateTime.AddSeconds(1));
+				}
 				if (records == null)
 				{
 					// First ping for an item with no directory: a new list is started and cached,
