@@ -159,6 +159,20 @@ namespace MagSiteLib.Tests
 			DelayedUpdater.ResumeThread();
 			DelayedUpdater.Flash();
 			Assert.Equal(new[] { "x", "2" }, File.ReadAllLines(path));
+
+			// A suspend that waits for the type lock while the thread holds the semaphore and waits
+			// for that lock too: a Flash holds the type lock, stuck on the ranking held here.
+			Thread suspender;
+			lock (ar) {
+				ar.CountUp("x");
+				new Thread(DelayedUpdater.Flash).Start();
+				Thread.Sleep(100);
+				suspender = new Thread(DelayedUpdater.SuspendThread) { IsBackground = true };
+				suspender.Start();
+				Thread.Sleep(1500);
+			}
+			Assert.True(suspender.Join(5000));
+			DelayedUpdater.ResumeThread();
 		}
 
 		[Fact]

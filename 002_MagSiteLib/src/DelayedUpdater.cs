@@ -66,21 +66,30 @@ namespace MagSiteLib {
 		}
 
 		private static void startTimer() {
-			lock (typeof(DelayedUpdater)) {
-				if (isTimerActive) {
-					return;
+			lock (houseKeeperLocker) {
+				lock (typeof(DelayedUpdater)) {
+					if (isTimerActive) {
+						return;
+					}
+					isTimerActive = true;
+					houseKeeperLocker.Release();
 				}
-				isTimerActive = true;
-				houseKeeperLocker.Release();
 			}
 		}
 
+		/// <summary>
+		/// Waits for the semaphore outside the type lock, which a pass already holding the
+		/// semaphore needs before it can end; locking houseKeeperLocker keeps startTimer out until
+		/// the wait is over.
+		/// </summary>
 		private static void stopTimer() {
-			lock (typeof(DelayedUpdater)) {
-				if (!isTimerActive) {
-					return;
+			lock (houseKeeperLocker) {
+				lock (typeof(DelayedUpdater)) {
+					if (!isTimerActive) {
+						return;
+					}
+					isTimerActive = false;
 				}
-				isTimerActive = false;
 				houseKeeperLocker.WaitOne();
 			}
 		}
