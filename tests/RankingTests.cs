@@ -198,6 +198,19 @@ namespace MagSiteLib.Tests
 			}
 			Assert.Contains("RCPT TO:<admin@example.com>", session.Result);
 			Assert.Contains("MAIL FROM:<admin@example.com>", session.Result);
+
+			// With no mail server listening, the report fails too and the thread goes on saving.
+			string gone = Directory.CreateDirectory(Path.Combine(dir, "gone")).FullName;
+			AccessRanking second = new AccessRanking(Path.Combine(gone, "s.acc"), s => s);
+			Directory.Delete(gone);
+			second.CountUp("y");
+			Thread.Sleep(2500);
+			Directory.CreateDirectory(gone);
+			second.CountUp("y");
+			for (int i = 0; i < 50 && !File.Exists(second.FullPath); i++) {
+				Thread.Sleep(100);
+			}
+			Assert.True(File.Exists(second.FullPath));
 		}
 	}
 }

@@ -259,6 +259,10 @@ namespace MagSiteLib {
 				houseKeeperLocker.WaitOne();
 				try {
 					timerHandler(null);
+				} catch (Exception) {
+					// Only a failure report that could not be made (the mail server unreachable,
+					// say) gets here; it is tried again on the next failing pass, and the thread,
+					// which would otherwise end the process, goes on.
 				} finally {
 					houseKeeperLocker.Release();
 				}
