@@ -79,6 +79,22 @@ namespace MagSiteLib.Tests
 			DelayedUpdater.Flash();
 			Assert.False(File.Exists(path));
 			Assert.Equal(6, File.ReadAllLines(Path.ChangeExtension(path, ".bak")).Length);
+
+			// Another request counts up while GetCount reads the same ranking.
+			for (int i = 0; i < 10000; i++) {
+				back.Add(new PointTargetPair(1, "t" + i));
+			}
+			bool done = false;
+			Thread counter = new Thread(() => { for (int i = 0; !Volatile.Read(ref done); i++) { back.CountUp("n" + i); Thread.Sleep(1); } });
+			counter.Start();
+			try {
+				for (int i = 0; i < 200; i++) {
+					Assert.Equal(0, back.GetCount("none"));
+				}
+			} finally {
+				Volatile.Write(ref done, true);
+				counter.Join();
+			}
 		}
 
 		[Fact]

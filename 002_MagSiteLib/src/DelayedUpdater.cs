@@ -344,12 +344,14 @@ namespace MagSiteLib {
 			}
 		}
 		public long GetCount(object target) {
-			foreach (PointTargetPair pair in list) {
-				if (pair.Target.ToString() == target.ToString()) {
-					return pair.Count;
+			lock (this) {
+				foreach (PointTargetPair pair in list) {
+					if (pair.Target.ToString() == target.ToString()) {
+						return pair.Count;
+					}
 				}
+				return 0;
 			}
-			return 0;
 		}
 		public void Add(PointTargetPair pair) {
 			lock (this) {
