@@ -137,6 +137,11 @@ namespace MagSiteLib.Tests
 			Assert.Equal(new[] { "はじめての庭づくり (old)" }, Pages.Texts(Pages.Run("GetPeruListMainHandler", "s=sa&year=" + (now.Year - 1)), "it:body/h:ul/h:li"));
 			Assert.Equal(now.Year + "年度の入手一覧", Pages.Texts(Pages.Run("GetPeruListMainHandler", "s=sa&year=abc"), "it:title")[0]);
 			Assert.Empty(Pages.Run("RecentyBooksListHandler", "kw=root_d").ChildNodes);
+
+			// A product the shop doesn't know is listed by its ASIN.
+			new BookInfo("9999999999", "x").Save(new FullKeyword("root_a_b"), now);
+			Assert.Equal(new[] { "9999999999 (x)" }, Pages.Texts(Pages.Run("RecentyBooksListHandler", "kw=root_a_b"), "it:body/h:ul/h:li"));
+			Assert.Equal(new[] { "9999999999 (x)" }, Pages.Texts(Pages.Run("GetPeruListMainHandler", "kw=root_a_b"), "it:body/h:ul/h:li"));
 		}
 	}
 }

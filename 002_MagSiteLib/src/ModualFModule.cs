@@ -1654,8 +1654,9 @@ namespace MagSiteLib
                 XmlNodeList urlNodes = peruItem.PeruDocument.GetElementsByTagName("DetailPageURL", Namespace.RestofAmazon);
                 XmlNodeList titleNodes = peruItem.PeruDocument.GetElementsByTagName("Title", Namespace.RestofAmazon);
 
-                writer.WriteAttributeString("href", urlNodes[0].InnerText);
-                writer.WriteString(titleNodes[0].InnerText);
+                // 商品情報が得られなかった(エラー応答など)場合はリンク先なし、ASINを表題とする
+                writer.WriteAttributeString("href", urlNodes.Count == 0 ? "" : urlNodes[0].InnerText);
+                writer.WriteString(titleNodes.Count == 0 ? info.Asin : titleNodes[0].InnerText);
                 if (String.IsNullOrWhiteSpace(info.Comment) == false)
                 {
                     writer.WriteString(" (");
@@ -1725,8 +1726,9 @@ namespace MagSiteLib
                 XmlNodeList urlNodes = peruItem.PeruDocument.GetElementsByTagName("DetailPageURL", Namespace.RestofAmazon);
                 XmlNodeList titleNodes = peruItem.PeruDocument.GetElementsByTagName("Title", Namespace.RestofAmazon);
 
-                writer.WriteAttributeString("href", urlNodes[0].InnerText);
-                writer.WriteString(titleNodes[0].InnerText);
+                // 商品情報が得られなかった(エラー応答など)場合はリンク先なし、ASINを表題とする
+                writer.WriteAttributeString("href", urlNodes.Count == 0 ? "" : urlNodes[0].InnerText);
+                writer.WriteString(titleNodes.Count == 0 ? info.Asin : titleNodes[0].InnerText);
                 if (String.IsNullOrWhiteSpace(info.Comment) == false)
                 {
                     writer.WriteString(" (");
