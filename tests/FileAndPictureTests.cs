@@ -53,7 +53,7 @@ namespace MagSiteLib.Tests
 			ItemFileManager.MoveAttachedFiles(a, b);
 			Assert.Equal(new[] { "sub/y", "z.txt" }, Names(attB));
 			Assert.Equal(new[] { "sub/y", "x.txt" }, Names(attB + ".bak"));
-			Assert.Empty(Names(FileLayout.GetAttachedDirectoryNameWithoutMkDir(a)));
+			Assert.Null(Names(FileLayout.GetAttachedDirectoryNameWithoutMkDir(a)));
 
 			ItemFileManager.RemoveAttachedFiles(b);
 			Assert.Null(Names(attB));

@@ -25,6 +25,7 @@ namespace MagSiteLib {
 			foreach (string dirName in dirs) {
 				Move(dirName, Path.Combine(destDirName, Path.GetFileName(dirName)));
 			}
+			Directory.Delete(sourceDirName);
 		}
 	}
 }
