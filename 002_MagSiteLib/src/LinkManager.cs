@@ -101,10 +101,14 @@ namespace MagSiteLib {
 			File.Move(tmpfilepath, fullpath);
 		}
 		public LinkEnumerator GetEnumerator() {
-			return new LinkEnumerator(linkItemList);
+			lock (this) {
+				return new LinkEnumerator(linkItemList);
+			}
 		}
 		public void Add(string url, string description) {
-			linkItemList.Add(new LinkItem(url, description));
+			lock (this) {
+				linkItemList.Add(new LinkItem(url, description));
+			}
 		}
 		/// <summary>
 		/// Linear search that returns the first description whose URL matches exactly, or null when
