@@ -11,8 +11,10 @@ namespace MagSiteLib {
       HttpRequest request
     )
     {
-      // *.aspxを*.modfに置き換える
-      string path = request.RawUrl.Replace( ".aspx" , ".modf" );
+      // *.aspxを*.modfに置き換える (クエリ文字列の中はそのまま)
+      int queryStart = request.RawUrl.IndexOf( '?' );
+      string rawPath = queryStart < 0 ? request.RawUrl : request.RawUrl.Substring( 0 , queryStart );
+      string path = rawPath.Replace( ".aspx" , ".modf" ) + request.RawUrl.Substring( rawPath.Length );
       // aspxをmodfに置き換えられているか判定する
       if ( path == request.RawUrl ) {
         using ( var document = new NhQuickDocument( response.Output , "Redirect Error" , null , null , "ja-JP" , NhDocumentType.XhtmlStrict ) ) {
