@@ -370,6 +370,13 @@ namespace MagSiteLib
         {
             lock (this)
             {
+                // 他のキーワードが使っている短縮キーワードは保存せずに拒む
+                if (ShortKeywordFinder.IsShortKeyword(this.ShortKeyword)
+                    && ShortKeywordFinder.GetFullKeyword(this.ShortKeyword) != this.keyword)
+                {
+                    throw new System.ApplicationException(
+                        "他のキーワードで使われている短縮キーワードが指定されました。");
+                }
                 this.save();
                 ShortKeywordFinder.Replace(this.ShortKeyword, this.keyword);
             }
@@ -972,7 +979,7 @@ namespace MagSiteLib
         /// </summary>
         public static void Reset()
         {
-            lock (typeof(SectionDefManager))
+            lock (typeof(ShortKeywordFinder))
             {
                 table.Clear();
             }
@@ -1041,12 +1048,15 @@ namespace MagSiteLib
         /// </summary>
         public static void RemoveByKeyword(FullKeyword fullkeyword)
         {
-            foreach(string shortKeyword in table.Keys)
+            lock (typeof(ShortKeywordFinder))
             {
-                if(table[shortKeyword] == fullkeyword)
+                foreach(string shortKeyword in table.Keys)
                 {
-                    table.Remove(shortKeyword);
-                    return;
+                    if(table[shortKeyword] == fullkeyword)
+                    {
+                        table.Remove(shortKeyword);
+                        return;
+                    }
                 }
             }
             throw new System.ApplicationException("ShortKeywordFinderに存在しないキーワードの削除がリクエストされ巻いた。");
@@ -1222,7 +1232,13 @@ namespace MagSiteLib
         public static System.Collections.Generic.IEnumerable<FullKeyword>
             EnumerateKeywordsInSectionDefs()
         {
-            foreach (FullKeyword kw in table.Keys)
+            // 列挙中に他のスレッドが表を変えても壊れないよう、ロックの中で写しを取る
+            FullKeyword[] keywords;
+            lock (typeof(SectionDefManager))
+            {
+                keywords = System.Linq.Enumerable.ToArray(table.Keys);
+            }
+            foreach (FullKeyword kw in keywords)
             {
                 if (!kw.IsNoKeyword())
                 {
@@ -1237,7 +1253,10 @@ namespace MagSiteLib
         /// <returns></returns>
         public static SectionDef[] GetSectionDefs()
         {
-            return System.Linq.Enumerable.ToArray(table.Values);
+            lock (typeof(SectionDefManager))
+            {
+                return System.Linq.Enumerable.ToArray(table.Values);
+            }
         }
 
         /// <summary>
