@@ -156,12 +156,14 @@ namespace MagSiteLib {
         return;
       } finally {
         if ( url != null ) {
-          if ( isSuccess ) {
-            item.MoveProcessingTrackBackUrlToAlreadySent( url ); // 処理中リスト1つ取り出し、送信済みリスト登録する
-            item.Update();
-          } else {
-            item.MoveProcessingTrackBackUrlToPending( url ); // 処理中リスト1つ取り出し、ペンディングリストに登録する
-            item.Update();
+          lock ( item ) {
+            if ( isSuccess ) {
+              item.MoveProcessingTrackBackUrlToAlreadySent( url ); // 処理中リスト1つ取り出し、送信済みリスト登録する
+              item.Update();
+            } else {
+              item.MoveProcessingTrackBackUrlToPending( url ); // 処理中リスト1つ取り出し、ペンディングリストに登録する
+              item.Update();
+            }
           }
         }
       }
