@@ -29,27 +29,27 @@ namespace MagSiteLib {
       if ( isDisable( smtpServerHostName ) )
         return;
       // 準備
-      SmtpClient sc = new SmtpClient( smtpServerHostName );
+      using ( SmtpClient sc = new SmtpClient( smtpServerHostName ) ) {
+        MailAddress senderAddress = new MailAddress( sendfrom );
+        MailAddress toAddress = new MailAddress( sendto );
+        using ( MailMessage message
+          = new MailMessage( senderAddress , toAddress ) ) {
+          // メールの件名
+          message.SubjectEncoding = Encoding.UTF8;
+          // メール本文を設定
+          message.Body = body;
+          // メールの件名
+          message.Subject = subject;
+          // 添付ファイル
+          foreach ( string filePath in attachFileNames ) {
+            Attachment attachFile = new Attachment( filePath , "application/octet-stream" );
+            attachFile.TransferEncoding = TransferEncoding.Base64;
+            message.Attachments.Add( attachFile );
+          }
 
-      MailAddress senderAddress = new MailAddress( sendfrom );
-      MailAddress toAddress = new MailAddress( sendto );
-      using ( MailMessage message
-        = new MailMessage( senderAddress , toAddress ) ) {
-        // メールの件名
-        message.SubjectEncoding = Encoding.UTF8;
-        // メール本文を設定
-        message.Body = body;
-        // メールの件名
-        message.Subject = subject;
-        // 添付ファイル
-        foreach ( string filePath in attachFileNames ) {
-          Attachment attachFile = new Attachment( filePath , "application/octet-stream" );
-          attachFile.TransferEncoding = TransferEncoding.Base64;
-          message.Attachments.Add( attachFile );
+          // メール送信
+          sc.Send( message );
         }
-
-        // メール送信
-        sc.Send( message );
       }
     }
 
