@@ -453,7 +453,9 @@ namespace MagSiteLib
 
 			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
 
-            if (paramList2["mf_d"] == null || int.Parse(paramList2["mf_d"]) == 1)
+            // mf_dが無いか数でない時は1と同じく数える
+            int mfD;
+            if (!int.TryParse(paramList2["mf_d"], out mfD) || mfD == 1)
             {
                 if (paramList2["HTTP_REFERER"] == null || paramList2["HTTP_REFERER"].IndexOf("Pic.aspx") < 0)
                 {
