@@ -144,8 +144,10 @@ namespace MagSiteLib
 							{
 								// Draws white 12-point sans-serif text on a black background.
 								bitmapText.Clear(Color.Black);
-								System.Drawing.Brush brush = new SolidBrush(Color.White);
-								bitmapText.DrawString(text, font, brush, 0, 0);
+								using (System.Drawing.Brush brush = new SolidBrush(Color.White))
+								{
+									bitmapText.DrawString(text, font, brush, 0, 0);
+								}
 							}
 
 							// Both formats are written on every draw, whichever one was requested.
@@ -164,20 +166,24 @@ namespace MagSiteLib
 		private static string getPictureUrl(string text, string extention, Hashtable table)
 		{
 			// Returns the cached URL when there is one; otherwise it draws the files and caches
-			// the URL for this format only.
-			if (table[text] != null)
+			// the URL for this format only. The type lock keeps two requests from drawing the same
+			// files or adding the same text at once.
+			lock (typeof(BitmapText))
 			{
-				return (string)table[text];
+				if (table[text] != null)
+				{
+					return (string)table[text];
+				}
+
+				createBitmapTextFile(text);
+
+				// The URL is the external root header, then text/, then the encoded text, then the
+				// extension.
+				string url = FileLayout.ExternalDocumentRootURLHeader + "text/" + EncodeText(text) + extention;
+				table.Add(text, url);
+
+				return url;
 			}
-
-			createBitmapTextFile(text);
-
-			// The URL is the external root header, then text/, then the encoded text, then the
-			// extension.
-			string url = FileLayout.ExternalDocumentRootURLHeader + "text/" + EncodeText(text) + extention;
-			table.Add(text, url);
-
-			return url;
 		}
 
 		/// <summary>
@@ -200,8 +206,11 @@ namespace MagSiteLib
 		{
 			// Clears only the URL caches; the files on disk stay, and the next request draws them
 			// again.
-			tablePng.Clear();
-			tableGif.Clear();
+			lock (typeof(BitmapText))
+			{
+				tablePng.Clear();
+				tableGif.Clear();
+			}
 		}
 
 		#region データフィールド
