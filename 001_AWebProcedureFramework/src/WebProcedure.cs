@@ -35,15 +35,21 @@ namespace AWebProcedureFramework
         /// </summary>
         static public void Reset()
         {
-            itemTable.Clear();
+            lock (itemTable)
+            {
+                itemTable.Clear();
+            }
         }
 
         static private WebProcedureItem defaultItem = null;
 
         static public string BuildWebProcedureURL(WebProcedureItem item, NameValueCollection parameters)
         {
-            if (itemTable.ContainsKey(item.ItemIDName) == false)
-                itemTable.Add(item.ItemIDName, item);
+            lock (itemTable)
+            {
+                if (itemTable.ContainsKey(item.ItemIDName) == false)
+                    itemTable.Add(item.ItemIDName, item);
+            }
 
             StringBuilder url = new StringBuilder();
             for (int i = 0; i < parameters.Count; i++)
