@@ -24,14 +24,14 @@ namespace MagSiteLib {
 		/// before compiling another source with the same instance.
 		/// </summary>
 		public void Compile(string src, MagAttachedFileInformations attahedFileInfomations, bool modulafMode, bool preview) {
-			MagTokenizer tz = new MagTokenizer(src);
-			MagParser p = new MagParser(tz);
-			MagXHTMLGenerator xg = new MagXHTMLGenerator(p.MagTree, attahedFileInfomations, modulafMode, preview);
-			RenderedBody = xg.XhtmlFragmentString;
-			EncountedError = xg.EncountedError;
-			Categories = xg.Categories;
-			EmbeddedAsins = xg.EmbeddedAsins;
-			RepresentAsins = xg.RepresentAsins;
+			MagTokenizer tokenizer = new MagTokenizer(src);
+			MagParser parser = new MagParser(tokenizer);
+			MagXHTMLGenerator generator = new MagXHTMLGenerator(parser.MagTree, attahedFileInfomations, modulafMode, preview);
+			RenderedBody = generator.XhtmlFragmentString;
+			EncountedError = generator.EncountedError;
+			Categories = generator.Categories;
+			EmbeddedAsins = generator.EmbeddedAsins;
+			RepresentAsins = generator.RepresentAsins;
 		}
 
 		public void Compile(string src, MagAttachedFileInformations attahedFileInfomations, bool modulafMode) {
