@@ -86,7 +86,7 @@ namespace MagSiteLib
 		/// <summary>
 		/// Escapes returned as plain Text: each three-character markup stands for one character.
 		/// </summary>
-		private pair[] specialCharcters = new pair[] {
+		private pair[] specialCharacters = new pair[] {
 			new pair("$$$", '$'),
 			new pair("$$z", '　'),
 			new pair("$$h", '\u00A0'),
@@ -96,7 +96,7 @@ namespace MagSiteLib
 		/// <summary>
 		/// Escapes returned as NoCookText instead of Text.
 		/// </summary>
-		private pair[] exceptCharcters = new pair[] {
+		private pair[] exceptCharacters = new pair[] {
 			new pair("$$,", ','),
 		};
 
@@ -203,8 +203,8 @@ namespace MagSiteLib
 
 			// Escapes are checked before generic $$ markup, so $$$ gives a Text token "$" instead
 			// of markup.
-			char specialCharacter = this.checkCharacter(rest, this.specialCharcters);
-			char exceptCharacter = this.checkCharacter(rest, this.exceptCharcters);
+			char specialCharacter = this.checkCharacter(rest, this.specialCharacters);
+			char exceptCharacter = this.checkCharacter(rest, this.exceptCharacters);
 			
 			if (specialCharacter != '\0')
 			{
