@@ -147,7 +147,7 @@ namespace MagSiteLib
 					p++;
 				}
 				
-				int tmpP = p;
+				int lineEnd = p;
 
 				while(true)
 				{
@@ -159,9 +159,9 @@ namespace MagSiteLib
 					StringBuilder sbLine = new StringBuilder();					
 					while (true)
 					{
-						// tmpP records where the current line end starts, so after the closing
+						// lineEnd records where the current line end starts, so after the closing
 						// line the position can be moved back to before its line end.
-						tmpP = p;
+						lineEnd = p;
 						if (p >= src.Length)
 						{
 							break;
@@ -197,7 +197,7 @@ namespace MagSiteLib
 
 				// Moves back, so the line end after the closing marker is returned by the next
 				// call as a Newline token.
-				p = tmpP;
+				p = lineEnd;
 				return new MagToken(EMagTokenType.XhtmlFragment, sb.ToString());
 			}
 
