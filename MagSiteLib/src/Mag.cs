@@ -100,7 +100,7 @@ namespace MagSiteLib
 			new pair("$$,", ','),
 		};
 
-		private const string dollerDoller = "$$";
+		private const string dollarDollar = "$$";
 
 		/// <summary>
 		/// Returns the target of the first markup that src starts with, or '\0' when none match, so
@@ -221,7 +221,7 @@ namespace MagSiteLib
 				size = 3;
 				token = new MagToken(EMagTokenType.MarkupEnd);				
 			}					
-			else if (rest.StartsWith(dollerDoller))
+			else if (rest.StartsWith(dollarDollar))
 			{
 				// The markup name runs from after $$ to the first space, line end, next $$ or end
 				// of input, and the spaces after it are consumed. For example, "$$b text" gives
@@ -232,7 +232,7 @@ namespace MagSiteLib
 					if (i >= rest.Length
 						|| rest[i] == '\r'
 						|| rest[i] == '\n'
-						|| rest.Substring(i).StartsWith(dollerDoller)
+						|| rest.Substring(i).StartsWith(dollarDollar)
 						|| IsSpaceCharacter(rest[i]))
 					{
 						break;
@@ -281,7 +281,7 @@ namespace MagSiteLib
 					{
 						break;
 					}
-					else if (rest.Substring(i).StartsWith(dollerDoller))
+					else if (rest.Substring(i).StartsWith(dollarDollar))
 					{
 						break;
 					}
