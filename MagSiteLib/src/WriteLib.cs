@@ -320,7 +320,7 @@ namespace MagSiteLib
 			}
 		}
 
-		private static void writeKeywordCountTable( NhTr tr, FullKeyword keyword, string pageNameForKeyword, long count, string countCaption, string authrizationID )
+		private static void writeKeywordCountTable( NhTr tr, FullKeyword keyword, string pageNameForKeyword, long count, string countCaption, string authorizationID )
 		{
 			using (NhTdBlock parent = tr.CreateTdBlock())
 			{
@@ -333,7 +333,7 @@ namespace MagSiteLib
 						using (NhTdInline parent2 = tr2.CreateTdInline())
 						{
 							parent2.WriteClassAttr("intableKeyword");
-							WriteKeyword(parent2, keyword, pageNameForKeyword, authrizationID);
+							WriteKeyword(parent2, keyword, pageNameForKeyword, authorizationID);
 						}
 						if (count >= 0) {
 							using (NhTdInline parent3 = tr2.CreateTdInline())
