@@ -1045,8 +1045,7 @@ namespace MagSiteLib
 			if (forceToResendUrl != string.Empty) {
 				paramsCollection.Add("forceToResendUrl", forceToResendUrl);
 			}
-			string toUrl = AWebProcedureFramework.WebProcedure.BuildWebProcedureURL( webProcitem, paramsCollection );
-			return toUrl;
+			return AWebProcedureFramework.WebProcedure.BuildWebProcedureURL( webProcitem, paramsCollection );
 		}
 
 		public static string BuildUrlToSendingTrackBackProcedure( AWebProcedureFramework.WebProcedureItem webProcitem, ItemID targetItemID )
