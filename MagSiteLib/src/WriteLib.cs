@@ -200,11 +200,11 @@ namespace MagSiteLib
 			if(resizeWidths[2] >= attachedFile.PixelSize.Width) {
 				sizeForPictureIndex = 0;
 			}
-			using (NhSpan parent2 = parent.CreateSpan())
+			using (NhSpan menuSpan = parent.CreateSpan())
 			{
-				parent2.WriteClassAttr("attachMenu");
-				parent2.WriteIDAttr(fragmentID);
-				using (NhA a = parent2.CreateA())
+				menuSpan.WriteClassAttr("attachMenu");
+				menuSpan.WriteIDAttr(fragmentID);
+				using (NhA a = menuSpan.CreateA())
 				{
 					a.WriteAttribute("href", CreateAttachedFileURIForPic(itemID, attachedFile.Number, sizeForPictureIndex, returnURI));
 					if (itemID.IsDraftItemID()) {
@@ -216,10 +216,10 @@ namespace MagSiteLib
 					a.WriteImg(CreateAttachedFileURI(itemID, attachedFile.FileName, resizeWidth), attachedFile.Name);
 				}
 				
-				using (NhSpan parent3 = parent2.CreateSpan())
+				using (NhSpan sizeMenuSpan = menuSpan.CreateSpan())
 				{
-					parent3.WriteClassAttr("attachMenuItem");
-					CreatePictureSizeMenuItem(parent3, itemID, attachedFile, returnURI);
+					sizeMenuSpan.WriteClassAttr("attachMenuItem");
+					CreatePictureSizeMenuItem(sizeMenuSpan, itemID, attachedFile, returnURI);
 				}
 			}
 		}
