@@ -328,25 +328,25 @@ namespace MagSiteLib
 				using (NhTable table = parent.CreateTable())
 				{
 					table.WriteClassAttr("intable");
-					using (NhTr tr2 = table.CreateTr())
+					using (NhTr innerTr = table.CreateTr())
 					{
-						using (NhTdInline parent2 = tr2.CreateTdInline())
+						using (NhTdInline tdKeyword = innerTr.CreateTdInline())
 						{
-							parent2.WriteClassAttr("intableKeyword");
-							WriteKeyword(parent2, keyword, pageNameForKeyword, authorizationID);
+							tdKeyword.WriteClassAttr("intableKeyword");
+							WriteKeyword(tdKeyword, keyword, pageNameForKeyword, authorizationID);
 						}
 						if (count >= 0) {
-							using (NhTdInline parent3 = tr2.CreateTdInline())
+							using (NhTdInline tdCount = innerTr.CreateTdInline())
 							{
-								parent3.WriteClassAttr("intableCount");
-								parent3.WriteText(countCaption);
-								parent3.WriteText(" ");
-								using (NhSpan parent4 = parent3.CreateSpan())
+								tdCount.WriteClassAttr("intableCount");
+								tdCount.WriteText(countCaption);
+								tdCount.WriteText(" ");
+								using (NhSpan countSpan = tdCount.CreateSpan())
 								{
-									parent4.WriteClassAttr("countNumber");
-									parent4.WriteText(count.ToString());
+									countSpan.WriteClassAttr("countNumber");
+									countSpan.WriteText(count.ToString());
 								}
-								parent3.WriteText(" count");
+								tdCount.WriteText(" count");
 							}
 						}
 					}
