@@ -418,20 +418,20 @@ namespace MagSiteLib
 					using (NhTdBlock tdBlock = parent.CreateTdBlock())
 					{
 						tdBlock.WriteClassAttr("intable");
-						using (NhTable table2 = tdBlock.CreateTable())
+						using (NhTable innerTable = tdBlock.CreateTable())
 						{
-							table2.WriteClassAttr("intable");
-							using (NhTr tr2 = table2.CreateTr())
+							innerTable.WriteClassAttr("intable");
+							using (NhTr keywordTr = innerTable.CreateTr())
 							{
-								writeKeywordCountTable(tr2, keyword, pageNameForKeyword, count, countCaption, authorizationID);
+								writeKeywordCountTable(keywordTr, keyword, pageNameForKeyword, count, countCaption, authorizationID);
 							}
-							using (NhTr tr3 = table2.CreateTr())
+							using (NhTr contentsTr = innerTable.CreateTr())
 							{
 								if(isPageHeader) {
-									using (NhTdBlock tdBlock3 = tr3.CreateTdBlock())
+									using (NhTdBlock tdContents = contentsTr.CreateTdBlock())
 									{
-										tdBlock3.WriteClassAttr("intableContents");
-										using (NhHx hx = tdBlock3.CreateHx(1))
+										tdContents.WriteClassAttr("intableContents");
+										using (NhHx hx = tdContents.CreateHx(1))
 										{
 											hx.WriteClassAttr("contentFullTitle");
 											if (itemID.IsNoItem()) {
@@ -447,20 +447,20 @@ namespace MagSiteLib
 										}
 									}
 								} else {
-									using (NhTdInline tdInline3 = tr3.CreateTdInline())
+									using (NhTdInline tdContents = contentsTr.CreateTdInline())
 									{
-										tdInline3.WriteClassAttr("intableContents");
+										tdContents.WriteClassAttr("intableContents");
 										if (itemID.IsNormalItemID() || itemID.IsAboutKeywordItemID() || itemID.IsCommonNoticeItemID()) {
 											Item item = GeneralContentsHandler.GetItem(itemID);
-											tdInline3.WriteAttribute("title", item.GetDigestText());
-											using (NhA a = tdInline3.CreateA())
+											tdContents.WriteAttribute("title", item.GetDigestText());
+											using (NhA a = tdContents.CreateA())
 											{
 												a.WriteClassAttr("itemListLink");
 												WriteHrefAttr(a, FullKeyword.NoKeyword, itemID, "Content.modf", string.Empty);
 												a.WriteText(subject);
 											}
 										} else {
-											tdInline3.WriteText(subject);
+											tdContents.WriteText(subject);
 										}
 									}
 								}
