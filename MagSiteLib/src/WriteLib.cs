@@ -775,13 +775,13 @@ namespace MagSiteLib
 						subject = node.InnerText;
 					}
 
-					using (NhTable table2 = tdBlock.CreateTable()) {
-						table2.WriteClassAttr("intable");
-						using (NhTr tr2 = table2.CreateTr()) {
+					using (NhTable innerTable = tdBlock.CreateTable()) {
+						innerTable.WriteClassAttr("intable");
+						using (NhTr innerTr = innerTable.CreateTr()) {
 							XmlNodeList imageNodes = peruItem.PeruDocument.SelectNodes("//p:Item/p:SmallImage/p:URL", nm);
 							foreach(XmlNode imageNode in imageNodes) {
 								if(imageNode.InnerText.Length != 0) {
-									using(NhTdInline tdInline = tr2.CreateTdInline()) {
+									using(NhTdInline tdInline = innerTr.CreateTdInline()) {
 										tdInline.WriteClassAttr("peruImage");
 										using(NhImg img = tdInline.CreateImg()) {
 											img.WriteClassAttr("attachedPicture");
@@ -792,27 +792,27 @@ namespace MagSiteLib
 								}
 							}
 
-							using (NhTdBlock tdBlock2 = tr2.CreateTdBlock()) {
-								using (NhTable table3 = tdBlock2.CreateTable()) {
-									table3.WriteClassAttr("peruList");
+							using (NhTdBlock tdDetails = innerTr.CreateTdBlock()) {
+								using (NhTable listTable = tdDetails.CreateTable()) {
+									listTable.WriteClassAttr("peruList");
 									foreach( string elementName in acceptPeruElementNames ) {
-										XmlNodeList nodes3 = peruItem.PeruDocument.SelectNodes("//" + elementName, nm);
-										foreach(XmlNode node3 in nodes3) {
-											using (NhTr tr3 = table3.CreateTr()) {
-												using (NhTdInline tdInline3 = tr3.CreateTdInline()) {
-													tdInline3.WriteText(elementName);
+										XmlNodeList elementNodes = peruItem.PeruDocument.SelectNodes("//" + elementName, nm);
+										foreach(XmlNode elementNode in elementNodes) {
+											using (NhTr listTr = listTable.CreateTr()) {
+												using (NhTdInline tdName = listTr.CreateTdInline()) {
+													tdName.WriteText(elementName);
 												}
-												using (NhTdInline tdInline3 = tr3.CreateTdInline()) {
-													tdInline3.WriteText(node3.InnerText);
+												using (NhTdInline tdValue = listTr.CreateTdInline()) {
+													tdValue.WriteText(elementNode.InnerText);
 												}
 											}
 										}
 									}
 								}
 								if (0 < peruAssociateID.Length && peruAssociateID != "*") {
-									writePeruOrderTable(tdBlock2, "http://www.amazon.co.jp/exec/obidos/ASIN/" + peruAsinCode + "/" + peruAssociateID, true );
+									writePeruOrderTable(tdDetails, "http://www.amazon.co.jp/exec/obidos/ASIN/" + peruAsinCode + "/" + peruAssociateID, true );
 								} else {
-									writePeruOrderTable(tdBlock2, "http://www.amazon.co.jp/exec/obidos/ASIN/" + peruAsinCode, true );
+									writePeruOrderTable(tdDetails, "http://www.amazon.co.jp/exec/obidos/ASIN/" + peruAsinCode, true );
 								}
 							}
 						}
