@@ -856,16 +856,16 @@ namespace MagSiteLib
 					using (NhTdBlock tdblock = tr.CreateTdBlock())
 					{
 						tdblock.WriteClassAttr("intable");
-						using (NhTable table2 = tdblock.CreateTable())
+						using (NhTable headerTable = tdblock.CreateTable())
 						{
-							table2.WriteClassAttr("intableWithBorder");
-							WriteContentListTr(table2, -1, datetime, DateTime.MinValue, keyword, "default.modf", itemID, count, "total", !preview, false, subject, string.Empty);
+							headerTable.WriteClassAttr("intableWithBorder");
+							WriteContentListTr(headerTable, -1, datetime, DateTime.MinValue, keyword, "default.modf", itemID, count, "total", !preview, false, subject, string.Empty);
 						}
 					}
 				}
-				using (NhTr tr2 = table.CreateTr())
+				using (NhTr bodyTr = table.CreateTr())
 				{
-					using (NhTdBlock tdblock = tr2.CreateTdBlock())
+					using (NhTdBlock tdblock = bodyTr.CreateTdBlock())
 					{
 						using (NhDiv div = tdblock.CreateDiv())
 						{
