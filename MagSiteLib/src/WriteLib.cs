@@ -1068,22 +1068,22 @@ namespace MagSiteLib
 					using (NhTdBlock tdblock = tr.CreateTdBlock())
 					{
 						tdblock.WriteClassAttr("intable");
-						using (NhTable table2 = tdblock.CreateTable())
+						using (NhTable headerTable = tdblock.CreateTable())
 						{
-							table2.WriteClassAttr("tbIntableWithBorder");
-							using (NhTr tr2 = table2.CreateTr())
+							headerTable.WriteClassAttr("tbIntableWithBorder");
+							using (NhTr headerTr = headerTable.CreateTr())
 							{
-								using (NhTdInline tdinline = tr2.CreateTdInline())
+								using (NhTdInline tdinline = headerTr.CreateTdInline())
 								{
 									tdinline.WriteClassAttr("tbdate");
 									tdinline.WriteText(date.ToString("yyyy年MM月dd日"));
 								}
-								using (NhTdInline tdinline = tr2.CreateTdInline())
+								using (NhTdInline tdinline = headerTr.CreateTdInline())
 								{
 									tdinline.WriteClassAttr("tb");
 									tdinline.WriteText(subject);
 								}
-								using (NhTdInline tdinline = tr2.CreateTdInline())
+								using (NhTdInline tdinline = headerTr.CreateTdInline())
 								{
 									tdinline.WriteClassAttr("tbfrom");
 									using (NhSpan span = tdinline.CreateSpan())
@@ -1097,9 +1097,9 @@ namespace MagSiteLib
 						}
 					}
 				}
-				using (NhTr tr3 = table.CreateTr())
+				using (NhTr bodyTr = table.CreateTr())
 				{
-					using (NhTdBlock tdblock = tr3.CreateTdBlock())
+					using (NhTdBlock tdblock = bodyTr.CreateTdBlock())
 					{
 						tdblock.WriteClassAttr("tbbody");
 						using (NhDiv div = tdblock.CreateDiv())
