@@ -901,17 +901,17 @@ namespace MagSiteLib
 				return;
 			doc.B.WriteHxText(2, head);
 			ArrayList array = new ArrayList();
-			foreach (FullKeyword ki in keywordList) {
-				ItemID itemID = General.GetLatestItemID(ki);
+			foreach (FullKeyword subKeyword in keywordList) {
+				ItemID itemID = General.GetLatestItemID(subKeyword);
 				if(itemID.IsNoItem() == false) {
 					array.Add(itemID);
 				}
 			}
 			array.Sort();
-			foreach (FullKeyword ki in keywordList) {
-				ItemID itemID = General.GetLatestItemID(ki);
+			foreach (FullKeyword subKeyword in keywordList) {
+				ItemID itemID = General.GetLatestItemID(subKeyword);
 				if(itemID.IsNoItem()) {
-					array.Add(ki);
+					array.Add(subKeyword);
 				}
 			}
 			using (NhTable table = doc.B.CreateTable())
