@@ -1108,16 +1108,16 @@ namespace MagSiteLib
 							if (255 <= b.Length)
 								b = b.Substring(0, 252) + "...";
 							StringReader sr = new StringReader(b);
-							ArrayList array = new ArrayList();
+							ArrayList lines = new ArrayList();
 							for (;;) {
 								string line = sr.ReadLine();
 								if (line == null) { break; }
-								array.Add(line);
+								lines.Add(line);
 							}
-							for (int i = 0 ; i < array.Count ; i++) {
+							for (int i = 0 ; i < lines.Count ; i++) {
 								using (NhP p = div.CreateP()) {
-									p.WriteText((string)array[i]);
-									if(i == array.Count - 1) {
+									p.WriteText((string)lines[i]);
+									if(i == lines.Count - 1) {
 										p.WriteText(" ");
 										if (isHttpUrl(url)) {
 											p.WriteAText(url, "続きを読む");
