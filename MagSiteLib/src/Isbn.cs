@@ -6,33 +6,33 @@ namespace MagSiteLib {
     public static bool TryConvertTo10 ( string src , out string result )
     {
       result = "";
-      StringBuilder sb1 = new StringBuilder();
+      StringBuilder digits = new StringBuilder();
 
       foreach ( char ch in src.Trim() ) {
         if ( ch >= '0' && ch <= '9' ) {
-          sb1.Append( ch );
+          digits.Append( ch );
         } else if ( ch != '-' ) {
           return false;
         }
       }
 
-      if ( sb1.Length != 13 ) {
+      if ( digits.Length != 13 ) {
         return false;
       }
 
-      if ( !sb1.ToString().StartsWith( "978" ) ) {
+      if ( !digits.ToString().StartsWith( "978" ) ) {
         return false;
       }
 
       // 10桁ISBNのチェックデジット
-      string s2 = sb1.ToString().Substring( 3, 9 );
-      int w = 0;
-      int q = 10;
-      foreach ( char ch in s2 ) {
-        w = w + ( ch - '0' ) * q--;
+      string withoutCheckDigit = digits.ToString().Substring( 3, 9 );
+      int sum = 0;
+      int weight = 10;
+      foreach ( char ch in withoutCheckDigit ) {
+        sum = sum + ( ch - '0' ) * weight--;
       }
-      int x2 = 11 - ( w % 11 );
-      result = s2 + "123456789X0".Substring( x2 - 1, 1 );
+      int checkDigit = 11 - ( sum % 11 );
+      result = withoutCheckDigit + "123456789X0".Substring( checkDigit - 1, 1 );
       return true;
     }
 
