@@ -13,9 +13,7 @@ namespace MagSiteLib {
       int trialCount = 0;
       for ( ;;) {
         try {
-          FileStream ret =
-            new FileStream( path , mode , access , share );
-          return ret;
+          return new FileStream( path , mode , access , share );
         } catch ( FileNotFoundException ) {
           throw;
         } catch ( IOException ) {
