@@ -22,7 +22,7 @@ namespace AWebProcedureFramework
         /// <summary>
         /// Web Procedureの結果を戻り先へ転送する間隔(試行を中断できる時間間隔)
         /// </summary>
-        static private int RefreshGurdTimeSecond = 3;
+        static private int RefreshGuardTimeSecond = 3;
 
         /// <summary>
         /// すべてのWebProcedure情報を格納したディクショナリ
@@ -96,7 +96,7 @@ namespace AWebProcedureFramework
                     }
                     getRequest.Append(getRequest.Length > 0 ? "&" : "?");
                     getRequest.Append("state=result");
-                    appendHeader("REFRESH", RefreshGurdTimeSecond.ToString() + "; URL=" + ITEM.PageURL
+                    appendHeader("REFRESH", RefreshGuardTimeSecond.ToString() + "; URL=" + ITEM.PageURL
                         + getRequest.ToString());
                     break;
 
