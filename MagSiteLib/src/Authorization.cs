@@ -60,9 +60,9 @@ namespace MagSiteLib {
 				return true;
 			}
 
-			SectionDef authorizedDir = SectionDefManager.GetSectionDef(keyword);
+			SectionDef sectionDef = SectionDefManager.GetSectionDef(keyword);
 
-			return authorizedDir.IsGeneralAuthrizationID(requestedID);
+			return sectionDef.IsGeneralAuthrizationID(requestedID);
 		}
 
 		/// <summary>
