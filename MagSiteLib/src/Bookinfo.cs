@@ -140,13 +140,13 @@ namespace MagSiteLib
 						SizeF size = tmpBitmapGraphics.MeasureString(text, font);
 						using(Bitmap descriptionBitmap = new Bitmap((int)size.Width, (int)size.Height))
 						{ 
-							using (Graphics bitmapText = Graphics.FromImage(descriptionBitmap))
+							using (Graphics graphics = Graphics.FromImage(descriptionBitmap))
 							{
 								// Draws white 12-point sans-serif text on a black background.
-								bitmapText.Clear(Color.Black);
+								graphics.Clear(Color.Black);
 								using (System.Drawing.Brush brush = new SolidBrush(Color.White))
 								{
-									bitmapText.DrawString(text, font, brush, 0, 0);
+									graphics.DrawString(text, font, brush, 0, 0);
 								}
 							}
 
