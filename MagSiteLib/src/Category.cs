@@ -109,13 +109,13 @@ namespace MagSiteLib
 				}
 				list.RemoveChild(list.FirstChild);
 			}
-			foreach( string key in categoryItems )
+			foreach( string itemID in categoryItems )
 			{
 				XmlNode child = list.AppendChild( document.CreateElement(
 					"cat",
 					"itemID",
 					"http://www.sellavio.co.jp/xmlns/magsite1/category"));
-				child.InnerText = key;
+				child.InnerText = itemID;
 			}
 			// Writing to the temporary file first means that a failed write leaves the current
 			// category file in place.
