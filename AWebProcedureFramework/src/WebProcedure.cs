@@ -70,10 +70,10 @@ namespace AWebProcedureFramework
 
         static public void ProcessProcedurePage(HttpRequest request, AppendHttpResponseHeader appendHeader, TextWriter writer, object optionalParameter)
         {
-            WebProcedureItem ITEM = defaultItem;
+            WebProcedureItem item = defaultItem;
             if(request["target"] != null && itemTable.ContainsKey(request["target"]))
             {
-                ITEM = (WebProcedureItem)(itemTable[request["target"]]);
+                item = (WebProcedureItem)(itemTable[request["target"]]);
             }
 
             switch (request["state"])
@@ -81,7 +81,7 @@ namespace AWebProcedureFramework
                 case null:
                 case "":
                 case "notify":
-                    ITEM.WriteNotifyPageEvent(writer, optionalParameter);
+                    item.WriteNotifyPageEvent(writer, optionalParameter);
                     StringBuilder getRequest = new StringBuilder();
                     foreach (string reqName in request.QueryString.Keys)
                     {
@@ -96,12 +96,12 @@ namespace AWebProcedureFramework
                     }
                     getRequest.Append(getRequest.Length > 0 ? "&" : "?");
                     getRequest.Append("state=result");
-                    appendHeader("REFRESH", RefreshGuardTimeSecond.ToString() + "; URL=" + ITEM.PageURL
+                    appendHeader("REFRESH", RefreshGuardTimeSecond.ToString() + "; URL=" + item.PageURL
                         + getRequest.ToString());
                     break;
 
                 case "result":
-                    ITEM.WriteResultPageEvent(writer, optionalParameter);
+                    item.WriteResultPageEvent(writer, optionalParameter);
                     break;
 
                 default:
