@@ -15,14 +15,12 @@ namespace MagSiteLib {
 
 			Directory.CreateDirectory(destDirName);
 
-			string[] filenames = Directory.GetFiles(sourceDirName);
-			foreach (string filename in filenames) {
+			foreach (string filename in Directory.GetFiles(sourceDirName)) {
 				File.Copy(filename, Path.Combine(destDirName, Path.GetFileName(filename)), true);
 				File.Delete(filename);
 			}
 
-			string[] dirs = Directory.GetDirectories(sourceDirName);
-			foreach (string dirName in dirs) {
+			foreach (string dirName in Directory.GetDirectories(sourceDirName)) {
 				Move(dirName, Path.Combine(destDirName, Path.GetFileName(dirName)));
 			}
 			Directory.Delete(sourceDirName);
