@@ -76,14 +76,14 @@ namespace MagSiteLib
             doc.XmlResolver = null;
             doc.Load(filename);
 
-            var ddxml = doc.GetElementsByTagName("dataDirectory", "http://www.sellavio.co.jp/ns/magsite1/customize");
-            if (ddxml.Count > 0) dataRootDirectory = (ddxml[0].InnerText);
+            var dataDirectoryNodes = doc.GetElementsByTagName("dataDirectory", "http://www.sellavio.co.jp/ns/magsite1/customize");
+            if (dataDirectoryNodes.Count > 0) dataRootDirectory = (dataDirectoryNodes[0].InnerText);
 
-            var etddxml = doc.GetElementsByTagName("externalDocumentRootDirectory", "http://www.sellavio.co.jp/ns/magsite1/customize");
-            if (etddxml.Count > 0) externalDocumentRootDirectory = (etddxml[0].InnerText);
+            var externalDirectoryNodes = doc.GetElementsByTagName("externalDocumentRootDirectory", "http://www.sellavio.co.jp/ns/magsite1/customize");
+            if (externalDirectoryNodes.Count > 0) externalDocumentRootDirectory = (externalDirectoryNodes[0].InnerText);
 
-            var etddurlheader = doc.GetElementsByTagName("externalDocumentRootURLHeader", "http://www.sellavio.co.jp/ns/magsite1/customize");
-            if (etddurlheader.Count > 0) externalDocumentRootURLHeader = (etddurlheader[0].InnerText);
+            var urlHeaderNodes = doc.GetElementsByTagName("externalDocumentRootURLHeader", "http://www.sellavio.co.jp/ns/magsite1/customize");
+            if (urlHeaderNodes.Count > 0) externalDocumentRootURLHeader = (urlHeaderNodes[0].InnerText);
         }
 
 
