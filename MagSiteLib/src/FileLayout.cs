@@ -59,15 +59,15 @@ namespace MagSiteLib
             string filename = Path.Combine(documentRootDirectory, "customize.xml");
             if (!File.Exists(filename))
             {
-                string tempdir = Path.GetDirectoryName(documentRootDirectory);
+                string parentDirectory = Path.GetDirectoryName(documentRootDirectory);
                 if (documentRootDirectory.EndsWith(new string(Path.DirectorySeparatorChar, 1)) ||
                     documentRootDirectory.EndsWith(new string(Path.AltDirectorySeparatorChar, 1)))
                 {
-                    tempdir = Path.GetDirectoryName(documentRootDirectory.Substring(0, documentRootDirectory.Length - 1));
+                    parentDirectory = Path.GetDirectoryName(documentRootDirectory.Substring(0, documentRootDirectory.Length - 1));
                 }
 
-                if (tempdir == string.Empty) return;
-                filename = Path.Combine(tempdir, "customize.xml");
+                if (parentDirectory == string.Empty) return;
+                filename = Path.Combine(parentDirectory, "customize.xml");
                 if (!File.Exists(filename)) return;
 
             }
