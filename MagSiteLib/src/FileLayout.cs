@@ -272,9 +272,9 @@ namespace MagSiteLib
 
         private static string getResizeCacheDirectory(ItemID itemID, int pixelWidth)
         {
-            string ret1 = FileLayout.GetResizeCacheDirectoryNameWithoutMkDir(itemID);
-            fastCreateDirectory(ret1);
-            string ret = System.IO.Path.Combine(ret1, pixelWidth.ToString());
+            string itemDirectory = FileLayout.GetResizeCacheDirectoryNameWithoutMkDir(itemID);
+            fastCreateDirectory(itemDirectory);
+            string ret = System.IO.Path.Combine(itemDirectory, pixelWidth.ToString());
             fastCreateDirectory(ret);
             return ret;
         }
