@@ -241,8 +241,7 @@ namespace MagSiteLib
         {
             string tmp = Path.Combine(FileLayout.ExternalDocumentRootDirectory, attachDirectoryName);
             fastCreateDirectory(tmp);
-            string ret = Path.Combine(tmp, itemID.ID);
-            return ret;
+            return Path.Combine(tmp, itemID.ID);
         }
 
         public static string GetAttachedDirectoryNameForBackupWithoutMkDir(ItemID itemID)
@@ -261,8 +260,7 @@ namespace MagSiteLib
         {
             string tmp = Path.Combine(FileLayout.ExternalDocumentRootDirectory, resizeCacheDirectoryName);
             fastCreateDirectory(tmp);
-            string ret = Path.Combine(tmp, itemID.ID);
-            return ret;
+            return Path.Combine(tmp, itemID.ID);
         }
 
         public static string GetResizeCacheDirectoryNameForBackupWithoutMkDir(ItemID itemID)
@@ -284,8 +282,7 @@ namespace MagSiteLib
         {
             string tmp = Path.Combine(FileLayout.DataRootDirectory, trackBackDirectoryName);
             fastCreateDirectory(tmp);
-            string ret = Path.Combine(tmp, itemID.ID);
-            return ret;
+            return Path.Combine(tmp, itemID.ID);
         }
 
         private static string getTrackBackDirectory(ItemID itemID)
