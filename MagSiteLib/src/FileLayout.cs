@@ -158,7 +158,6 @@ namespace MagSiteLib
         {
             string tmp = Path.Combine(getAsinContentDirectoryRoot(), kw.EncodedKeyword);
             string ret = Path.Combine(tmp, year.ToString());
-            var x = kw.IsNoKeyword();
             fastCreateDirectory(ret);
             return ret;
         }
