@@ -168,9 +168,8 @@ namespace MagSiteLib
                 else if (reader.IsStartElement(
                     Common.SecDefXmlHideHyosi, Common.SectionDefXmlns))
                 {
-                    string s = reader.ReadElementString();
                     bool bHideHyosi;
-                    Boolean.TryParse(s, out bHideHyosi);
+                    Boolean.TryParse(reader.ReadElementString(), out bHideHyosi);
                     HideHyosi = bHideHyosi;
                 }
                 else if(reader.IsStartElement(
