@@ -1210,7 +1210,6 @@ namespace MagSiteLib
         public static SectionDef AddKeyword(FullKeyword keyword)
         {
             SectionDef secDef;
-            SectionDef result;
             lock (typeof(SectionDefManager))
             {
                 if (IsSectionDef(keyword))
@@ -1220,9 +1219,8 @@ namespace MagSiteLib
                 }
                 secDef = new SectionDef(keyword);
                 table.Add(keyword, secDef);
-                result = secDef;
             }
-            return result;
+            return secDef;
         }
 
         /// <summary>
