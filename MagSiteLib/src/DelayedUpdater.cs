@@ -124,7 +124,7 @@ namespace MagSiteLib {
 			return true;
 		}
 
-		private static void clearnSub(string wildcardPath, DateTime now, bool makeBak) {
+		private static void cleanSub(string wildcardPath, DateTime now, bool makeBak) {
 			// Only files stamped at or before now minus three days qualify; with now at noon, a
 			// file stamped at noon three days earlier does.
 			DateTime limit = now.AddDays(-3);
@@ -167,10 +167,10 @@ namespace MagSiteLib {
 				// Old backups are deleted before old rankings are renamed to .bak; in the other
 				// order the backups just made would pass the same date test and be deleted in the
 				// same pass.
-				clearnSub(Path.ChangeExtension(FileLayout.GetKeywordAccessRankingWildCard(), ".bak"), now, false);
-				clearnSub(Path.ChangeExtension(FileLayout.GetContentAccessRankingWildCard(), ".bak"), now, false);
-				clearnSub(FileLayout.GetKeywordAccessRankingWildCard(), now, true);
-				clearnSub(FileLayout.GetContentAccessRankingWildCard(), now, true);
+				cleanSub(Path.ChangeExtension(FileLayout.GetKeywordAccessRankingWildCard(), ".bak"), now, false);
+				cleanSub(Path.ChangeExtension(FileLayout.GetContentAccessRankingWildCard(), ".bak"), now, false);
+				cleanSub(FileLayout.GetKeywordAccessRankingWildCard(), now, true);
+				cleanSub(FileLayout.GetContentAccessRankingWildCard(), now, true);
 			}
 			lastCleaningAt = now;
 		}
