@@ -270,8 +270,7 @@ namespace MagSiteLib {
 		}
 		public static void AddRequest(AccessRanking target) {
 			lock (wishQueueTable) {
-				DateTime at = DateTime.Now.AddSeconds(1);
-				wishQueueTable[target] = at;
+				wishQueueTable[target] = DateTime.Now.AddSeconds(1);
 			}
 		}
 		/// <summary>
