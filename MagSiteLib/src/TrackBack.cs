@@ -241,8 +241,7 @@ namespace MagSiteLib
 					// FormatException and is skipped.
 					DateTime dt = DateTime.ParseExact(
 						System.IO.Path.GetFileNameWithoutExtension(path), "yyyyMMddHHmmss", null);
-					TrackBackRecord record = new TrackBackRecord(itemID, dt);
-					results.Add(record);
+					results.Add(new TrackBackRecord(itemID, dt));
 				}
 				catch(XmlException)
 				{
