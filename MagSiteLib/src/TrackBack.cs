@@ -425,10 +425,10 @@ namespace MagSiteLib
 			{
 				// Returns the text of /response/message, or a fixed fallback string when that
 				// element is missing.
-				XmlNode rsp = resultDocument.SelectSingleNode("/response/message");
-				if (rsp != null)
+				XmlNode messageNode = resultDocument.SelectSingleNode("/response/message");
+				if (messageNode != null)
 				{
-					return rsp.InnerText;
+					return messageNode.InnerText;
 				}
 				else
 				{
@@ -481,10 +481,10 @@ namespace MagSiteLib
 			resultDocument.XmlResolver = null;
 			resultDocument.Load(new MemoryStream(recieveData));
 
-			XmlNode rsp = resultDocument.SelectSingleNode("/response/error");
+			XmlNode errorNode = resultDocument.SelectSingleNode("/response/error");
 			// Success only when /response/error exists with the text exactly "0"; a reply of "1",
 			// a missing element or surrounding whitespace leaves Succeeded false.
-			if (rsp != null && rsp.InnerText == "0")
+			if (errorNode != null && errorNode.InnerText == "0")
 			{
 				succeeded = true;
 			}
