@@ -99,12 +99,12 @@ namespace MagSiteLib {
             document.B.WriteHxText( 1 , "TrackBack ping重複送信の確認" );
             document.B.WritePText( "指定されたURLは、既にTrackBack ping送信を行っています。" );
             document.B.WritePText( "送信先: " + url );
-            using ( var p2 = document.B.CreateP() ) {
-              p2.WriteText( "[" );
-              p2.WriteAText( WriteLib.BuildUrlToSendingTrackBackProcedure( TrackBackSendWebProcItem , id , url ) , "このTrackBack URLに対して再送信する" );
-              p2.WriteText( "][" );
-              p2.WriteAText( "AdminFn.aspx?fn=deltbreqconf&id=" + id.ID + "&url=" + System.Web.HttpUtility.UrlEncode( url ) , "このTrackBack URLを削除して、TrackBack pingを続ける" );
-              p2.WriteText( "]" );
+            using ( var p = document.B.CreateP() ) {
+              p.WriteText( "[" );
+              p.WriteAText( WriteLib.BuildUrlToSendingTrackBackProcedure( TrackBackSendWebProcItem , id , url ) , "このTrackBack URLに対して再送信する" );
+              p.WriteText( "][" );
+              p.WriteAText( "AdminFn.aspx?fn=deltbreqconf&id=" + id.ID + "&url=" + System.Web.HttpUtility.UrlEncode( url ) , "このTrackBack URLを削除して、TrackBack pingを続ける" );
+              p.WriteText( "]" );
             }
             WriteLib.WriteHorizontalLine( document.B );
             document.B.WritePText( "御注意: 上の2つのリンク以外の操作を行うと、これ以後のTrackBack ping送信に作業が進まなくなり、送信されません。" );
