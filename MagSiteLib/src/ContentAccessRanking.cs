@@ -172,10 +172,8 @@ namespace MagSiteLib
 				}
 			}
 			else {
-				string svtotal;
-				svtotal = File.ReadAllText(simpleCounterFileName);
 				long v = 0;
-				long.TryParse(svtotal,out v);
+				long.TryParse(File.ReadAllText(simpleCounterFileName),out v);
 				return v;
 			}
 		}
