@@ -199,9 +199,9 @@ namespace MagSiteLib
 		{
 			lock(typeof(ContentAccessRanking)) {
 				try {
-					long tValue = getTotalAccessRanking(itemID)+increase;
+					long newTotal = getTotalAccessRanking(itemID)+increase;
 					string fileName = FileLayout.GetTotalCounterFileName(itemID);
-					File.WriteAllText(fileName,tValue.ToString());
+					File.WriteAllText(fileName,newTotal.ToString());
 				}
 				catch(IOException) {
 				}
