@@ -236,10 +236,10 @@ namespace MagSiteLib
 					for(int i=0;i<n;i++) {
 						partKeywordArray[i] = keyword.Keywords[i];
 					}
-					FullKeyword pk = new FullKeyword(partKeywordArray);
+					FullKeyword partKeyword = new FullKeyword(partKeywordArray);
 					
 					if (isTooOld) {
-						getIt(pk).GetAccessRanking(dt).CountUp(id,increase);
+						getIt(partKeyword).GetAccessRanking(dt).CountUp(id,increase);
 					}
 					--n;
 				} 
