@@ -209,15 +209,15 @@ namespace MagSiteLib
 		}
 
 		/// <summary>
-		/// isTooOld is true when the item's date is on or after optimizeLimit, and only then are
+		/// isRecent is true when the item's date is on or after optimizeLimit, and only then are
 		/// day rankings counted; countTotal adds to the per-item total either way. Day rankings are
 		/// keyed by midnight of day. The loop counts the item under every keyword prefix down to
 		/// the empty one, so keywords a, b give the prefixes (a, b), (a) and ().
 		/// </summary>
 		private static void appendAccessedDateOneDay(ItemID id,DateTime day,DateTime optimizeLimit,bool countTotal,int increase)
 		{
-			bool isTooOld = id.GetDateTime() >= optimizeLimit;
-			if ((!isTooOld)&&(!countTotal))
+			bool isRecent = id.GetDateTime() >= optimizeLimit;
+			if ((!isRecent)&&(!countTotal))
 				return;
 
 			lock(typeof(ContentAccessRanking)) {
@@ -238,7 +238,7 @@ namespace MagSiteLib
 					}
 					FullKeyword partKeyword = new FullKeyword(partKeywordArray);
 					
-					if (isTooOld) {
+					if (isRecent) {
 						getIt(partKeyword).GetAccessRanking(dt).CountUp(id,increase);
 					}
 					--n;
