@@ -93,7 +93,7 @@ namespace MagSiteLib
 		/// </summary>
 		private static void initialize()
 		{
-			// The table is assigned before the scan, so the getIt calls below find it and do not
+			// The table is assigned before the scan, so the getRankings calls below find it and do not
 			// start initialize again.
 			keywords = new Hashtable();
 
@@ -103,7 +103,7 @@ namespace MagSiteLib
 				string bodyName = Path.GetFileNameWithoutExtension(file);
 				if (bodyName.StartsWith("total_")) {
 					FullKeyword keyword = new FullKeyword(bodyName.Substring(6));
-					getIt(keyword).GetTotalAccessRanking();
+					getRankings(keyword).GetTotalAccessRanking();
 				}
 				else {
 					string datestring = bodyName.Substring(0,"YYYYMMDDHHmmss".Length);
@@ -111,7 +111,7 @@ namespace MagSiteLib
 						
 						DateTime day = DateTime.ParseExact(datestring,"yyyyMMddHHmmss",null);
 						FullKeyword keyword = new FullKeyword(bodyName.Substring("YYYYMMDDHHmmss".Length+1));
-						getIt(keyword).GetAccessRanking(day);
+						getRankings(keyword).GetAccessRanking(day);
 					}
 					catch (FormatException) {
 					}
@@ -120,7 +120,7 @@ namespace MagSiteLib
 
 		}
 
-		private static ContentAccessRankingByKeyword getIt(FullKeyword keyword)
+		private static ContentAccessRankingByKeyword getRankings(FullKeyword keyword)
 		{
 			if (keywords == null) {
 				initialize();
@@ -134,7 +134,7 @@ namespace MagSiteLib
 		public static AccessRanking GetAccessRanking(FullKeyword keyword,DateTime day)
 		{
 			lock(typeof(ContentAccessRanking)) {
-				return getIt(keyword).GetAccessRanking(day);
+				return getRankings(keyword).GetAccessRanking(day);
 			}
 		}
 
@@ -239,7 +239,7 @@ namespace MagSiteLib
 					FullKeyword partKeyword = new FullKeyword(partKeywordArray);
 					
 					if (isRecent) {
-						getIt(partKeyword).GetAccessRanking(dt).CountUp(id,increase);
+						getRankings(partKeyword).GetAccessRanking(dt).CountUp(id,increase);
 					}
 					--n;
 				} 
