@@ -76,13 +76,13 @@ namespace MagSiteLib
 
 	public class ContentAccessRanking
 	{
-		private static Hashtable keywords = null;
+		private static Hashtable rankingsByKeyword = null;
 
 		public static void Reset()
 		{
 			lock (typeof(ContentAccessRanking)) {
 				DelayedUpdater.Flash();
-				keywords = null;
+				rankingsByKeyword = null;
 			}
 		}
 				
@@ -95,7 +95,7 @@ namespace MagSiteLib
 		{
 			// The table is assigned before the scan, so the getRankings calls below find it and do not
 			// start initialize again.
-			keywords = new Hashtable();
+			rankingsByKeyword = new Hashtable();
 
 			string wildcard = FileLayout.GetContentAccessRankingWildCard();
 			string[] files = Directory.GetFiles(Path.GetDirectoryName(wildcard),Path.GetFileName(wildcard));
@@ -122,13 +122,13 @@ namespace MagSiteLib
 
 		private static ContentAccessRankingByKeyword getRankings(FullKeyword keyword)
 		{
-			if (keywords == null) {
+			if (rankingsByKeyword == null) {
 				initialize();
 			}
-			if (keywords[keyword] == null) {
-				keywords[keyword] = new ContentAccessRankingByKeyword(keyword);
+			if (rankingsByKeyword[keyword] == null) {
+				rankingsByKeyword[keyword] = new ContentAccessRankingByKeyword(keyword);
 			}
-			return (ContentAccessRankingByKeyword)keywords[keyword];
+			return (ContentAccessRankingByKeyword)rankingsByKeyword[keyword];
 		}
 
 		public static AccessRanking GetAccessRanking(FullKeyword keyword,DateTime day)
@@ -225,7 +225,7 @@ namespace MagSiteLib
 					CountUpTotalAccess(id,increase);
 				}
 				DateTime dt = new DateTime(day.Year,day.Month,day.Day);
-				if (keywords == null) {
+				if (rankingsByKeyword == null) {
 					initialize();
 				}
 
@@ -272,10 +272,10 @@ namespace MagSiteLib
 		public static void RemoveItem(ItemID id)
 		{
 			lock(typeof(ContentAccessRanking)) {
-				if (keywords == null) {
+				if (rankingsByKeyword == null) {
 					initialize();
 				}
-				foreach(ContentAccessRankingByKeyword car in keywords.Values) {
+				foreach(ContentAccessRankingByKeyword car in rankingsByKeyword.Values) {
 					car.RemoveItem(id);
 				}
 			}
