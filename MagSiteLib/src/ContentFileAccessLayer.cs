@@ -39,7 +39,7 @@ namespace MagSiteLib
             {
                 if (contents == null)
                 {
-                    List<ContentEntry> dmp = new List<ContentEntry>();
+                    List<ContentEntry> entries = new List<ContentEntry>();
                     string[] paths = Directory.GetFiles(
                         FileLayout.GetNewContentDirectory(Year),
                         "??????????????_*.xmlcol");
@@ -48,9 +48,9 @@ namespace MagSiteLib
                         string filename = System.IO.Path.GetFileNameWithoutExtension(path);
                         ItemID id = new ItemID(filename.Substring(0, 14));
                         FullKeyword keyword = new FullKeyword(filename.Substring(15));
-                        dmp.Add(new ContentEntry(id, keyword));
+                        entries.Add(new ContentEntry(id, keyword));
                     }
-                    contents = dmp.OrderByDescending(c => c.ID).ToArray();
+                    contents = entries.OrderByDescending(c => c.ID).ToArray();
                 }
                 return contents;
             }
