@@ -92,8 +92,7 @@ namespace MagSiteLib
             }
             else
             {
-                DateTime tmp = id.GetDateTime();
-                string name = FileLayout.GetNewContentDirectory(tmp.Year);
+                string name = FileLayout.GetNewContentDirectory(id.GetDateTime().Year);
                 ContentFileAccessLayer.ClearCache();
                 return Dirs[id.GetDateOnly().Year];
             }
