@@ -33,8 +33,7 @@ namespace MagSiteLib
 					string bodyName = Path.GetFileNameWithoutExtension(fileName);
 					if (bodyName.Length >= 14) {
 						if (bodyName.Substring(0,14) == draftItemID.ID) {
-							Item item = new Item(new GetItemFileName(FileLayout.GetContentFileName),draftItemID,new FullKeyword(bodyName.Substring(15)));
-							return item;
+							return new Item(new GetItemFileName(FileLayout.GetContentFileName),draftItemID,new FullKeyword(bodyName.Substring(15)));
 						}
 					}
 				}
