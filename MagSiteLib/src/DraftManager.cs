@@ -187,8 +187,7 @@ namespace MagSiteLib
 				if (item.IsDummyItem())
 					throw new InvalidOperationException("DraftManager.GetItemTimeStampに存在しないドラフトIDが指定されました。");
 
-				string fileName = FileLayout.GetContentFileName(itemID,item.Keyword);
-				return File.GetLastWriteTime(fileName);
+				return File.GetLastWriteTime(FileLayout.GetContentFileName(itemID,item.Keyword));
 			}
 		}
 
