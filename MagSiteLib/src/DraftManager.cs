@@ -141,17 +141,17 @@ namespace MagSiteLib
 		{
 			lock(typeof(DraftManager)) {
 				string[] list = Directory.GetFiles(Path.GetDirectoryName(searchPath),Path.GetFileName(searchPath));
-				System.Collections.ArrayList a = new System.Collections.ArrayList();
+				System.Collections.ArrayList ids = new System.Collections.ArrayList();
 				foreach(string fileName in list) {
-					string nonExtentionFileName = Path.GetFileName(fileName);
-					if (nonExtentionFileName.Length>=14) {
-						string lid = Path.GetFileName(fileName).Substring(0,14);
-						if (ItemID.IsValidIDFormat(lid)) {
-							a.Add(new ItemID(lid));
+					string name = Path.GetFileName(fileName);
+					if (name.Length>=14) {
+						string idText = Path.GetFileName(fileName).Substring(0,14);
+						if (ItemID.IsValidIDFormat(idText)) {
+							ids.Add(new ItemID(idText));
 						}
 					}
 				}
-				return (ItemID[])a.ToArray(typeof(ItemID));
+				return (ItemID[])ids.ToArray(typeof(ItemID));
 			}
 		}
 
