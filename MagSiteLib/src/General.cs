@@ -99,8 +99,7 @@ namespace MagSiteLib
 				for ( int c = 1 ; c <= slist.Count() ; c ++ )
 				{
 					//	存在しない階層のsectiondefを作っておく
-					string[] subslist = slist.Take(c).ToArray();
-					FullKeyword subk = new FullKeyword( subslist );
+					FullKeyword subk = new FullKeyword( slist.Take(c).ToArray() );
 					if( ! SectionDefManager.IsSectionDef( subk ) )
 					{
 						SectionDef newsd = SectionDefManager.AddKeyword( subk );
