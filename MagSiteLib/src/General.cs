@@ -84,22 +84,22 @@ namespace MagSiteLib
 			// LoadXml throws on malformed input, and that exception propagates instead of coming
 			// back as a message string.
 			document.LoadXml(xmlcol);
-			List<string> slist = ShortKeywordFinder.GetFullKeyword( rootShortKeyword ).Keywords.ToList();
+			List<string> keywordList = ShortKeywordFinder.GetFullKeyword( rootShortKeyword ).Keywords.ToList();
 			// For example, if the root short keyword maps to {"news","tech"} and the keyword is
 			// {"old","sub"}, Skip(1) drops "old" and the result is {"news","tech","sub"}.
-			slist.AddRange( keyword.Keywords.Skip(1) );
+			keywordList.AddRange( keyword.Keywords.Skip(1) );
 
-			FullKeyword k = new FullKeyword( slist.ToArray() );
+			FullKeyword k = new FullKeyword( keywordList.ToArray() );
 
 			if( ! SectionDefManager.IsSectionDef( k ) )
 			{
 				// Prefixes are checked from the shortest upwards, so a parent definition exists
 				// before its child; each missing one gets a fresh short keyword and is saved at
 				// once.
-				for ( int c = 1 ; c <= slist.Count() ; c ++ )
+				for ( int c = 1 ; c <= keywordList.Count() ; c ++ )
 				{
 					//	存在しない階層のsectiondefを作っておく
-					FullKeyword subk = new FullKeyword( slist.Take(c).ToArray() );
+					FullKeyword subk = new FullKeyword( keywordList.Take(c).ToArray() );
 					if( ! SectionDefManager.IsSectionDef( subk ) )
 					{
 						SectionDef newsd = SectionDefManager.AddKeyword( subk );
