@@ -89,9 +89,9 @@ namespace MagSiteLib
 			// {"old","sub"}, Skip(1) drops "old" and the result is {"news","tech","sub"}.
 			keywordList.AddRange( keyword.Keywords.Skip(1) );
 
-			FullKeyword k = new FullKeyword( keywordList.ToArray() );
+			FullKeyword itemKeyword = new FullKeyword( keywordList.ToArray() );
 
-			if( ! SectionDefManager.IsSectionDef( k ) )
+			if( ! SectionDefManager.IsSectionDef( itemKeyword ) )
 			{
 				// Prefixes are checked from the shortest upwards, so a parent definition exists
 				// before its child; each missing one gets a fresh short keyword and is saved at
@@ -99,12 +99,12 @@ namespace MagSiteLib
 				for ( int c = 1 ; c <= keywordList.Count() ; c ++ )
 				{
 					//	存在しない階層のsectiondefを作っておく
-					FullKeyword subk = new FullKeyword( keywordList.Take(c).ToArray() );
-					if( ! SectionDefManager.IsSectionDef( subk ) )
+					FullKeyword subKeyword = new FullKeyword( keywordList.Take(c).ToArray() );
+					if( ! SectionDefManager.IsSectionDef( subKeyword ) )
 					{
-						SectionDef newsd = SectionDefManager.AddKeyword( subk );
-						newsd.GetRawSectionDef().ShortKeyword = ShortKeywordFinder.GetNewShortKeyword();
-						newsd.Update();
+						SectionDef newSectionDef = SectionDefManager.AddKeyword( subKeyword );
+						newSectionDef.GetRawSectionDef().ShortKeyword = ShortKeywordFinder.GetNewShortKeyword();
+						newSectionDef.Update();
 					}
 				}
 			}
@@ -117,7 +117,7 @@ namespace MagSiteLib
 				itemID = new ItemID( itemID.GetDateTime().AddSeconds( 1 ) );
 			}
 
-			Item item = new Item( k , itemID , document , FileLayout.GetContentFileName );
+			Item item = new Item( itemKeyword , itemID , document , FileLayout.GetContentFileName );
 			item.Update();
 			foreach( string category in item.GetCategoryNames() )
 			{
