@@ -276,12 +276,12 @@ namespace MagSiteLib
 			// Skips entries until itemID and returns the one right after it: for [C,B,A], B gives
 			// A; the last entry and an absent ID give NoItem, and each Any call enumerates the
 			// sequence again.
-			IEnumerable<ContentEntry> itemIDs = ContentFileAccessLayer.EnumetateItemIDsIncludingSubKeywords(targetKeyword).SkipWhile(c=>c.ID != itemID);
-			if( ! itemIDs.Any() )
+			IEnumerable<ContentEntry> entriesFromItem = ContentFileAccessLayer.EnumetateItemIDsIncludingSubKeywords(targetKeyword).SkipWhile(c=>c.ID != itemID);
+			if( ! entriesFromItem.Any() )
 			{
 				return ItemID.NoItem;
 			}
-			IEnumerable<ContentEntry> entries = itemIDs.Skip(1);
+			IEnumerable<ContentEntry> entries = entriesFromItem.Skip(1);
 			if( !entries.Any() )
 			{
 				return ItemID.NoItem;
