@@ -520,8 +520,8 @@ namespace MagSiteLib
         {
 			NameValueCollection paramList2 = paramList as NameValueCollection;
 
-			FullKeyword fullKeyowrd = URIQueryParser.ParseKeyword(paramList2);
-            SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyowrd);
+			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+            SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyword);
 
             userDefinedHeaderFooterHandler(writer, sectionDef.HeadTextType, sectionDef.HeadText);
 
@@ -532,8 +532,8 @@ namespace MagSiteLib
         {
 			NameValueCollection paramList2 = paramList as NameValueCollection;
 
-			FullKeyword fullKeyowrd = URIQueryParser.ParseKeyword(paramList2);
-            SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyowrd);
+			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+            SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyword);
 
             userDefinedHeaderFooterHandler(writer, sectionDef.FootTextType, sectionDef.FootText);
 
