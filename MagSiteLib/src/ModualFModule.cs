@@ -1283,7 +1283,7 @@ namespace MagSiteLib
                 writer.WriteStartElement("shortPeruList", Namespace.Interim);
 
                 List<string> asinCollection = new List<string>();
-                List<string> asinCollection2 = new List<string>();
+                List<string> commonNotifyAsins = new List<string>();
 
                 // 重複商品の削除
                 Item.PeruAsinCollection[] peruAsinCollections = new Item.PeruAsinCollection[3];
@@ -1291,14 +1291,14 @@ namespace MagSiteLib
                 peruAsinCollections[1] = item.EmbeddedPeruAsin;
                 peruAsinCollections[2] = item.PeruAsin;
 
-                Item.PeruAsinCollection[] tempAsinCollections = new Item.PeruAsinCollection[3];
-                tempAsinCollections[0] = commonNotifyItem.RepresentPeruAsin;
-                tempAsinCollections[1] = commonNotifyItem.EmbeddedPeruAsin;
-                tempAsinCollections[2] = commonNotifyItem.PeruAsin;
+                Item.PeruAsinCollection[] commonNotifyAsinCollections = new Item.PeruAsinCollection[3];
+                commonNotifyAsinCollections[0] = commonNotifyItem.RepresentPeruAsin;
+                commonNotifyAsinCollections[1] = commonNotifyItem.EmbeddedPeruAsin;
+                commonNotifyAsinCollections[2] = commonNotifyItem.PeruAsin;
 
-                foreach (Item.PeruAsinCollection asinCollectione in peruAsinCollections)
+                foreach (Item.PeruAsinCollection peruAsinCollection in peruAsinCollections)
                 {
-                    foreach (string asin in asinCollectione)
+                    foreach (string asin in peruAsinCollection)
                     {
                         if (asinCollection.Contains(asin) == false)
                         {
@@ -1307,19 +1307,19 @@ namespace MagSiteLib
                     }
                 }
 
-                foreach (Item.PeruAsinCollection asinCollectione in tempAsinCollections)
+                foreach (Item.PeruAsinCollection peruAsinCollection in commonNotifyAsinCollections)
                 {
-                    foreach (string asin in asinCollectione)
+                    foreach (string asin in peruAsinCollection)
                     {
-                        if (asinCollection.Contains(asin) == false && asinCollection2.Contains(asin) == false)
+                        if (asinCollection.Contains(asin) == false && commonNotifyAsins.Contains(asin) == false)
                         {
-                            asinCollection2.Add(asin);
+                            commonNotifyAsins.Add(asin);
                         }
                     }
                 }
 
                 writePeruAsinInformations(writer, item.Keyword, asinCollection.ToArray());
-                writePeruAsinInformations(writer, commonNotifyItem.Keyword, asinCollection2.ToArray());
+                writePeruAsinInformations(writer, commonNotifyItem.Keyword, commonNotifyAsins.ToArray());
 
                 writer.WriteEndElement();
             }
