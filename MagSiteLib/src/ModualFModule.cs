@@ -1517,11 +1517,11 @@ namespace MagSiteLib
                 }
 
                 ItemID itemID = ContentFileAccessLayer.GetCommonNotifyID(keyword);
-                Item tempItem = ContentFileAccessLayer.GetItem(itemID);
+                Item commonNotifyItem = ContentFileAccessLayer.GetItem(itemID);
 
-                if (!tempItem.ItemID.IsNoItem())
+                if (!commonNotifyItem.ItemID.IsNoItem())
                 {
-                    return contentMainCommon(writer, tempItem, DateTime.Today);
+                    return contentMainCommon(writer, commonNotifyItem, DateTime.Today);
                 }
                 
                 keyword = keyword.GetParentKeyword();
