@@ -1099,9 +1099,9 @@ namespace MagSiteLib
             writer.WriteEndElement();
 
             IEnumerable<FullKeyword> subKeywords = General.EnumerateOneLevelSubKeywordList(keyword).OrderBy(c => c.EncodedKeyword);
-            foreach (FullKeyword subCategory in subKeywords)
+            foreach (FullKeyword subKeyword in subKeywords)
             {
-                keywordListHandlerRecursionSub(writer, subCategory, level + 1);
+                keywordListHandlerRecursionSub(writer, subKeyword, level + 1);
             }
 
         }
@@ -1164,9 +1164,9 @@ namespace MagSiteLib
                 // 子候補があるときだけ UL
                 writer.WriteStartElement("ul", Namespace.XHTML);
                 Array.Sort(subKeywords);
-                foreach (FullKeyword subCategory in subKeywords)
+                foreach (FullKeyword subKeyword in subKeywords)
                 {
-                    ulKeywordListHandlerRecursionSub(writer, subCategory, level + 1);
+                    ulKeywordListHandlerRecursionSub(writer, subKeyword, level + 1);
                 }
                 writer.WriteEndElement();
 
@@ -1233,9 +1233,9 @@ namespace MagSiteLib
 
             writer.WriteEndElement();
 
-            foreach (FullKeyword subCategory in MagSiteLibUtil.GetOneLevelSubKeywordList(keyword).OrderBy(c => c))
+            foreach (FullKeyword subKeyword in MagSiteLibUtil.GetOneLevelSubKeywordList(keyword).OrderBy(c => c))
             {
-                ulKeywordListHandlerRecursionSub2(writer, subCategory, level+1);
+                ulKeywordListHandlerRecursionSub2(writer, subKeyword, level+1);
             }
 			writer.WriteEndElement();
         }
