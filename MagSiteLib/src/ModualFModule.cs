@@ -1213,7 +1213,7 @@ namespace MagSiteLib
 
         #region jquery.mobile All Keyword List 0.20
 
-        private static void ulKeywordListHandlerRecursionSub2(XmlWriter writer, FullKeyword keyword, int level)
+        private static void jqmKeywordListHandlerRecursionSub(XmlWriter writer, FullKeyword keyword, int level)
         {
             SectionDef sectionDef = SectionDefManager.GetSectionDef(keyword);
 
@@ -1235,7 +1235,7 @@ namespace MagSiteLib
 
             foreach (FullKeyword subKeyword in MagSiteLibUtil.GetOneLevelSubKeywordList(keyword).OrderBy(c => c))
             {
-                ulKeywordListHandlerRecursionSub2(writer, subKeyword, level+1);
+                jqmKeywordListHandlerRecursionSub(writer, subKeyword, level+1);
             }
 			writer.WriteEndElement();
         }
@@ -1256,7 +1256,7 @@ namespace MagSiteLib
 			writer.WriteStartElement("div", Namespace.XHTML);
 			writer.WriteAttributeString("id", "sitemap");
 
-            ulKeywordListHandlerRecursionSub2(writer, FullKeyword.RootKeyword, 1);
+            jqmKeywordListHandlerRecursionSub(writer, FullKeyword.RootKeyword, 1);
 
             writer.WriteEndElement();
 
