@@ -638,17 +638,17 @@ namespace MagSiteLib
             NameValueCollection paramList2 = paramList as NameValueCollection;
 
             FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
-            IEnumerable<ContentEntry> itemIDs;
+            IEnumerable<ContentEntry> contentEntries;
             if (fullKeyword.IsNoKeyword())
             {
-                itemIDs = ContentFileAccessLayer.EnumerateContentEntries();
+                contentEntries = ContentFileAccessLayer.EnumerateContentEntries();
             }
             else
             {
-                itemIDs = ContentFileAccessLayer.EnumetateItemIDsIncludingSubKeywords(fullKeyword);
+                contentEntries = ContentFileAccessLayer.EnumetateItemIDsIncludingSubKeywords(fullKeyword);
             }
 
-            if (itemIDs.FirstOrDefault() == null)
+            if (contentEntries.FirstOrDefault() == null)
             {
                 // 一件もキーワード内につじまにコンテント無し
                 return true;
@@ -666,17 +666,17 @@ namespace MagSiteLib
             {
                 DateTime limitDate = DateTime.Today.Subtract(TwoDaySpan);
                 // 二日以内のアイテムか、指定個数までのアイテムが続く間だけ出力
-                var query = itemIDs.Select((c, index) => new { c, index })
-                            .TakeWhile(c => c.c.ID.GetDateTime() >= limitDate || c.index < newContentsItems);
+                var query = contentEntries.Select((entry, index) => new { entry, index })
+                            .TakeWhile(c => c.entry.ID.GetDateTime() >= limitDate || c.index < newContentsItems);
 
 				foreach (var c in query)
 				{
 
-					ItemID itemID = c.c.ID;
+					ItemID itemID = c.entry.ID;
 
                     DateTime dateTime = itemID.GetDateTime();
 
-                    Item item = c.c.Item;
+                    Item item = c.entry.Item;
 					if (item.ItemID.IsNormalItemID())
 					{
                         writeItem(writer, item, -1, ContentAccessRanking.GetTotalAccess(item.ItemID), ContentAccessRanking.GetAccessRanking(item.Keyword, today).GetCount(item.ItemID), fullKeyword);
