@@ -459,14 +459,11 @@ namespace MagSiteLib
             {
                 if (paramList2["HTTP_REFERER"] == null || paramList2["HTTP_REFERER"].IndexOf("Pic.aspx") < 0)
                 {
-                    ItemID itemID = item.ItemID;
-
                     // 総合お知らせ、トップページお知らせのアクセスカウントは記録しない
-                    if (!itemID.IsAboutKeywordItemID() && !item.ItemID.IsCommonNoticeItemID())
+                    if (!item.ItemID.IsAboutKeywordItemID() && !item.ItemID.IsCommonNoticeItemID())
                     {
                         // アクセスカウント記録ブラウザ扱い
-                        DateTime now = DateTime.Now;
-                        ContentAccessRanking.AppendAccessedDate(item.ItemID, now, 1);
+                        ContentAccessRanking.AppendAccessedDate(item.ItemID, DateTime.Now, 1);
                     }
                 }
             }
