@@ -38,8 +38,8 @@ namespace MagSiteLib
         {
             if (conditionName == "hyosi")
             {
-                NameValueCollection paramList2 = paramList as NameValueCollection;
-                FullKeyword keyword = URIQueryParser.ParseKeyword(paramList2, FullKeyword.NoKeyword);
+                NameValueCollection parameters = paramList as NameValueCollection;
+                FullKeyword keyword = URIQueryParser.ParseKeyword(parameters, FullKeyword.NoKeyword);
                 if (keyword == FullKeyword.NoKeyword)
                 {
                     keyword = FullKeyword.RootKeyword;
@@ -60,9 +60,9 @@ namespace MagSiteLib
         {
             CompatibleContDir.SetupCompatibleContDir();
 
-            NameValueCollection paramList2 = paramList as NameValueCollection;
-            FullKeyword keyword = URIQueryParser.ParseKeyword(paramList2, FullKeyword.NoKeyword);
-            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+            NameValueCollection parameters = paramList as NameValueCollection;
+            FullKeyword keyword = URIQueryParser.ParseKeyword(parameters, FullKeyword.NoKeyword);
+            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
             if (keyword == FullKeyword.NoKeyword)
             {
                 keyword = item.Keyword;
@@ -434,9 +434,9 @@ namespace MagSiteLib
 
         public static bool AboutKeywordContentHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
+            NameValueCollection parameters = paramList as NameValueCollection;
 
-            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
             if (item.ItemID.IsNoItem())
             {
                 return true;
@@ -449,15 +449,15 @@ namespace MagSiteLib
         {
             DateTime today = DateTime.Today;
 
-			NameValueCollection paramList2 = paramList as NameValueCollection;
+			NameValueCollection parameters = paramList as NameValueCollection;
 
-			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
 
             // mf_dが無いか数でない時は1と同じく数える
             int mfD;
-            if (!int.TryParse(paramList2["mf_d"], out mfD) || mfD == 1)
+            if (!int.TryParse(parameters["mf_d"], out mfD) || mfD == 1)
             {
-                if (paramList2["HTTP_REFERER"] == null || paramList2["HTTP_REFERER"].IndexOf("Pic.aspx") < 0)
+                if (parameters["HTTP_REFERER"] == null || parameters["HTTP_REFERER"].IndexOf("Pic.aspx") < 0)
                 {
                     // 総合お知らせ、トップページお知らせのアクセスカウントは記録しない
                     if (!item.ItemID.IsAboutKeywordItemID() && !item.ItemID.IsCommonNoticeItemID())
@@ -477,9 +477,9 @@ namespace MagSiteLib
 
         public static bool CoverPageHeadHandler(XmlWriter writer, object paramList, string id)
         {
-			NameValueCollection paramList2 = paramList as NameValueCollection;
+			NameValueCollection parameters = paramList as NameValueCollection;
 
-			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters);
             SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyword);
 
             writer.WriteElementString("iconPicture", Namespace.Interim, sectionDef.TitlePictureURI);
@@ -515,9 +515,9 @@ namespace MagSiteLib
 
         public static bool UserDefinedHeaderHandler(XmlWriter writer, object paramList, string id)
         {
-			NameValueCollection paramList2 = paramList as NameValueCollection;
+			NameValueCollection parameters = paramList as NameValueCollection;
 
-			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters);
             SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyword);
 
             userDefinedHeaderFooterHandler(writer, sectionDef.HeadTextType, sectionDef.HeadText);
@@ -527,9 +527,9 @@ namespace MagSiteLib
 
         public static bool UserDefinedFooterHandler(XmlWriter writer, object paramList, string id)
         {
-			NameValueCollection paramList2 = paramList as NameValueCollection;
+			NameValueCollection parameters = paramList as NameValueCollection;
 
-			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters);
             SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyword);
 
             userDefinedHeaderFooterHandler(writer, sectionDef.FootTextType, sectionDef.FootText);
@@ -632,9 +632,9 @@ namespace MagSiteLib
         {
             DateTime today = DateTime.Today;
 
-            NameValueCollection paramList2 = paramList as NameValueCollection;
+            NameValueCollection parameters = paramList as NameValueCollection;
 
-            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters);
             IEnumerable<ContentEntry> contentEntries;
             if (fullKeyword.IsNoKeyword())
             {
@@ -691,9 +691,9 @@ namespace MagSiteLib
 
         public static bool MostReadContentsListHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
+            NameValueCollection parameters = paramList as NameValueCollection;
 
-            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters);
             DateTime today = DateTime.Today;
             PointTargetPair[] pointTargetCollection = ContentAccessRanking.GetAccessRanking(fullKeyword, today).GetTopList(topContentsItems);
             if (pointTargetCollection.LongLength == 0)
@@ -736,9 +736,9 @@ namespace MagSiteLib
         public static bool SameCategoryContentsListHandler(XmlWriter writer, object paramList, string id)
         {
             ArrayList itemIDs = new ArrayList();
-            NameValueCollection paramList2 = paramList as NameValueCollection;
+            NameValueCollection parameters = paramList as NameValueCollection;
 
-            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
 
 			foreach (string categoryName in item.GetCategoryNames())
 			{
@@ -821,8 +821,8 @@ namespace MagSiteLib
         {
 			DateTime today = DateTime.Today;
 
-			NameValueCollection paramList2 = paramList as NameValueCollection;
-			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+			NameValueCollection parameters = paramList as NameValueCollection;
+			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters);
             System.Collections.Generic.IEnumerable<FullKeyword> subKeywords = General.EnumerateOneLevelSubKeywordList(fullKeyword);
             if (subKeywords.Count() == 0)
             {
@@ -900,9 +900,9 @@ namespace MagSiteLib
 		{
 			DateTime today = DateTime.Today;
 
-			NameValueCollection paramList2 = paramList as NameValueCollection;
+			NameValueCollection parameters = paramList as NameValueCollection;
 
-			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+			FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters);
 
             SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyword);
 
@@ -1063,8 +1063,8 @@ namespace MagSiteLib
 
         public static bool SubKeywordListHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
-            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+            NameValueCollection parameters = paramList as NameValueCollection;
+            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters);
 
             return keywordListHandlerCommon(writer, paramList, id, fullKeyword, "subKeywordList");
         }
@@ -1270,8 +1270,8 @@ namespace MagSiteLib
 
         public static bool SidePeruListHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
-            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+            NameValueCollection parameters = paramList as NameValueCollection;
+            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
             ItemID commonNotifyID = ContentFileAccessLayer.GetCommonNotifyID(item.Keyword);
             Item commonNotifyItem = ContentFileAccessLayer.GetItem(commonNotifyID);
 
@@ -1326,11 +1326,11 @@ namespace MagSiteLib
 
         public static bool AutoSidePeruListHandler(XmlWriter writer, object paramList, string id)
         {
-			NameValueCollection paramList2 = paramList as NameValueCollection;
+			NameValueCollection parameters = paramList as NameValueCollection;
 
-            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2, FullKeyword.NoKeyword);
+            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters, FullKeyword.NoKeyword);
 
-			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
             if (fullKeyword == FullKeyword.NoKeyword)
 			{
                 fullKeyword = item.Keyword;
@@ -1363,9 +1363,9 @@ namespace MagSiteLib
 
         public static bool ContentNavigationHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
+            NameValueCollection parameters = paramList as NameValueCollection;
 
-            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseID(paramList2));
+            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseID(parameters));
 
             writer.WriteStartElement("contentNavigation", Namespace.Interim);
             writeInterimKeyword(writer, item.Keyword, item.ItemID);
@@ -1381,9 +1381,9 @@ namespace MagSiteLib
         public static bool TrackbackListHandler(XmlWriter writer, object paramList, string id)
 		{
 
-            NameValueCollection paramList2 = paramList as NameValueCollection;
+            NameValueCollection parameters = paramList as NameValueCollection;
 
-			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
             if (item.IsDummyItem())
             {
 				return true;
@@ -1420,9 +1420,9 @@ namespace MagSiteLib
 		// コンテント毎のトラックバックIRIを表示するときーな
 		public static bool TrackbackUriHandler(XmlWriter writer, object paramList, string id)
 		{
-			NameValueCollection paramList2 = paramList as NameValueCollection;
+			NameValueCollection parameters = paramList as NameValueCollection;
 
-			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
 
 			if (!item.IsDummyItem())
 			{
@@ -1451,14 +1451,14 @@ namespace MagSiteLib
         // 広告表示
         public static bool AdsByGoogleHandler(XmlWriter writer, object paramList, string id)
         {
-			NameValueCollection paramList2 = paramList as NameValueCollection;
+			NameValueCollection parameters = paramList as NameValueCollection;
 
-			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
 
             FullKeyword fullKeyword = item.Keyword;
             if (item.IsDummyItem())
             {
-                fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+                fullKeyword = URIQueryParser.ParseKeyword(parameters);
             }
 
 			SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyword);
@@ -1477,14 +1477,14 @@ namespace MagSiteLib
         // サイト内検索
         public static bool GoogleSearchHeaderHandler(XmlWriter writer, object paramList, string id)
         {
-			NameValueCollection paramList2 = paramList as NameValueCollection;
+			NameValueCollection parameters = paramList as NameValueCollection;
 
-			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+			Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
 
 			FullKeyword fullKeyword = item.Keyword;
             if (item.IsDummyItem())
             {
-                fullKeyword = URIQueryParser.ParseKeyword(paramList2);
+                fullKeyword = URIQueryParser.ParseKeyword(parameters);
             }
 
 			SectionDef sectionDef = SectionDefManager.GetSectionDef(fullKeyword);
@@ -1494,7 +1494,7 @@ namespace MagSiteLib
                 writer.WriteStartElement("adsByGoogleSearch", Namespace.Interim);
                 writer.WriteElementString("adsByGoogleId", Namespace.Interim, sectionDef.GoogleAdSenseID);
                 writer.WriteElementString("adsByGoogleSlot", Namespace.Interim, sectionDef.GoogleAdSenseSlot);
-                writer.WriteElementString("host", Namespace.Interim, paramList2["HTTP_HOST"]);
+                writer.WriteElementString("host", Namespace.Interim, parameters["HTTP_HOST"]);
                 writer.WriteEndElement();
             }
 
@@ -1503,8 +1503,8 @@ namespace MagSiteLib
 
         public static bool CommonNotifyHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
-            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+            NameValueCollection parameters = paramList as NameValueCollection;
+            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
             FullKeyword keyword = item.Keyword;
             while (true)
             {
@@ -1527,11 +1527,11 @@ namespace MagSiteLib
 
         public static bool GamerTagHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
+            NameValueCollection parameters = paramList as NameValueCollection;
 
-            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2, FullKeyword.NoKeyword);
+            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters, FullKeyword.NoKeyword);
 
-            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2));
+            Item item = ContentFileAccessLayer.GetItem(URIQueryParser.ParseIDIncludingAboutKeywordID(parameters));
             if (fullKeyword == FullKeyword.NoKeyword)
             {
                 fullKeyword = item.Keyword;
@@ -1559,8 +1559,8 @@ namespace MagSiteLib
 
         public static bool SendMessageToAuthorHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
-            ItemID itemID = URIQueryParser.ParseIDIncludingAboutKeywordID(paramList2);
+            NameValueCollection parameters = paramList as NameValueCollection;
+            ItemID itemID = URIQueryParser.ParseIDIncludingAboutKeywordID(parameters);
             Item item = ContentFileAccessLayer.GetItem(itemID);
             SectionDef sectionDef = SectionDefManager.GetSectionDef(item.Keyword);
 
@@ -1611,8 +1611,8 @@ namespace MagSiteLib
 
         public static bool RecentyBooksListHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
-            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2, FullKeyword.RootKeyword);
+            NameValueCollection parameters = paramList as NameValueCollection;
+            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters, FullKeyword.RootKeyword);
 
             int currentYear = DateTime.Now.Year;
 
@@ -1679,11 +1679,11 @@ namespace MagSiteLib
 
         public static bool GetPeruListMainHandler(XmlWriter writer, object paramList, string id)
         {
-            NameValueCollection paramList2 = paramList as NameValueCollection;
-            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(paramList2, FullKeyword.RootKeyword);
+            NameValueCollection parameters = paramList as NameValueCollection;
+            FullKeyword fullKeyword = URIQueryParser.ParseKeyword(parameters, FullKeyword.RootKeyword);
             int year = DateTime.Now.Year;
             int parsedYear;
-            if (int.TryParse(paramList2["year"], out parsedYear))
+            if (int.TryParse(parameters["year"], out parsedYear))
             {
                 year = parsedYear;
             }
